@@ -3,7 +3,6 @@ using DD.SysDev.Architecture;
 
 using DD.FM.Architecture;
 
-using ParametersManager.Valorizations.Parameters;
 
 namespace ATV32DriveV1DeviceServices.Common
 {

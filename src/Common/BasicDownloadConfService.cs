@@ -9,7 +9,6 @@ using ArchitectureLayer.Services;
 using DD.FM.Architecture;
 using DD.SysDev.Architecture;
 using ParametersManager.Architecture;
-using ParametersManager.Provider;
 using ParametersManager.Valorizations.Attributes;
 using ParametersManager.Valorizations.Configurations;
 using ParametersManager.Valorizations.Groups;
@@ -17,7 +16,6 @@ using ParametersManager.Valorizations.Parameters;
 using ATV32DriveV1DeviceServices.Common.CompatibilityDialogBoxes;
 using ATV32DriveV1DeviceServices.Properties;
 using ATV32DriveV1DeviceServices.Upload;
-using DD.FM.Architecture.Elements;
 
 #endregion
 

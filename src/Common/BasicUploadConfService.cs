@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using ArchitectureLayer.Services;
 using ATV32DriveV1DeviceServices.Common.CompatibilityDialogBoxes;
-using ATV32DriveV1DeviceServices.MainDevice.Communication;
 using ATV32DriveV1DeviceServices.Upload;
-using ATV32DriveV1DeviceServices.Utility;
 using ATV32ParametersManager;
 using DD.FM.Architecture;
 using DD.SysDev.Architecture;
@@ -15,7 +13,6 @@ using ParametersManager.Valorizations.Configurations;
 using ParametersManager.Valorizations.Groups;
 using ParametersManager.Valorizations.Parameters;
 using Resources = ATV32DriveV1DeviceServices.Properties.Resources;
-using GUIDeviceLibrary.Helper;
 
 namespace ATV32DriveV1DeviceServices.Common
 {

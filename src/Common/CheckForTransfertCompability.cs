@@ -1,13 +1,8 @@
 using System;
 using System.Collections.Generic;
-using DD.AL;
-using DD.PM;
 using System.Diagnostics;
 using System.Windows.Forms;
 using GUIDeviceLibrary.SafetyPopup;
-using SystemDevice.DACommunicationService;
-using AL.Tools;
-using DD.FM.Architecture.SafetyParams;
 using ATV32DriveV1DeviceServices.Properties;
 namespace ATV32DriveV1DeviceServices.Common
 {
@@ -395,6 +390,13 @@ namespace ATV32DriveV1DeviceServices.Common
             {
                 functionManager.DisplayComplexDialogBoxNoBorder("ErrorMessageDisplayPanel", new object[] { errorMsg });
             }
+        }
+        /// <summary>
+        /// Display the error of a failed read of the drive's protection (its transfer rights).
+        /// </summary>
+        public void ShowError2()
+        {
+            functionManager.DisplayComplexDialogBoxNoBorder("ErrorMessageDisplayPanel", new object[] { "Error1003" });
         }
     }
 }

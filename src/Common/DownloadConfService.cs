@@ -4,13 +4,10 @@ using System.Diagnostics;
 
 using ArchitectureLayer.Services;
 using DD.SysDev.Architecture;
-using DD.FM.Architecture;
-using ArchitectureLayer.Architecture;
 using ParametersManager.Valorizations.Attributes;
 using ParametersManager.Valorizations.Parameters;
 using ParametersManager.Valorizations.Groups;
 
-using ATV32DriveV1DeviceServices.Utils;
 using ATV32DriveV1DeviceServices.Upload;
 using ATV32DriveV1DeviceServices.Common.CompatibilityDialogBoxes;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using ArchitectureLayer.Services;
 using DD.ProtMgr.Architecture;
 using DD.SysDev.Architecture;
 

@@ -1,17 +1,11 @@
 using System;
-using DD.FunExpMgr;
-using DD.FunExpMgr.Architecture;
-using DD.FunExpMgr.LibExp;
-using DD.ProtMgr;
 using DD.ProtMgr.Architecture;
-using DD.SysDev;
 using DD.SysDev.Architecture;
 using ParametersManager.Architecture;
 using ParametersManager.Valorizations.Attributes;
 using ParametersManager.Valorizations.Model;
 using ArchitectureLayer.Services;
 using ATV32ParametersManager;
-using DD.CommMgr;
 
 namespace ATV32DriveV1DeviceServices.Connect
 {

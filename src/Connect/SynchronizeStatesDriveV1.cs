@@ -2,29 +2,15 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ArchitectureLayer.ClassLibrary.Services;
 using ArchitectureLayer.Architecture.Attributes;
 using System.Diagnostics;
 using ParametersManager.Valorizations.Configurations;
 using ParametersManager.Valorizations.Attributes;
 using ParametersManager.Valorizations.Parameters;
-using ParametersManager.Valorizations.Parameters.Models;
-using ParametersManager.Valorizations.GenericElements.ValueCache;
-using ParametersManager.Valorizations.GenericElements.DriveMenu;
-using ParametersManager.Valorizations.Accessors;
 using ParametersManager.Valorizations.Model;
 using ATV32ParametersManager;
-using ProtocolsManager;
 using ATV32DriveV1DeviceServices.Common;
-using ParametersManager.Valorizations.Accessors.Labels;
-using ParametersManager.ClassLibrary.GUI;
-using ParametersManager.ClassLibrary.Labels;
-using FunctionsManager.ClassLibrary.Constants;
-using SystemDeviceSet = SystemDevice.DeviceSet;
-using ArchitectureLayer.Architecture.Bricks;
 using DD.SysDev.Architecture;
-using FunctionsManager.ClassLibrary.Services;
-using Structure = ParametersManager.Valorizations.Structure;
 #endregion
 
 namespace ATV32DriveV1DeviceServices.Connect

@@ -1,15 +1,10 @@
-using ArchitectureLayer;
-using ArchitectureLayer.Architecture;
 using ArchitectureLayer.Architecture.Attributes;
 using DD.FM;
 using DD.FM.Architecture;
 using DD.SysDev.Architecture;
-using DD.Tools.Files;
-using ParametersManager.Valorizations;
 using ParametersManager.Valorizations.Attributes;
 using ParametersManager.Valorizations.Configurations;
 using ParametersManager.Valorizations.Parameters;
-using ParametersManager.Valorizations.Values;
 using System;
 using System.Collections.Generic;
 using ATV32DriveV1DeviceServices.Common;

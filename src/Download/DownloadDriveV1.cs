@@ -4,35 +4,19 @@ using System.Diagnostics;
 using System.Windows.Forms;
 using System.Collections;
 
-using ArchitectureLayer;
-using ArchitectureLayer.Architecture;
 using ArchitectureLayer.Architecture.Attributes;
-using ArchitectureLayer.Services;
-using ArchitectureLayer.Services.Attributes;
 
-using DD.SysDev.Architecture;
-using DD.SysDev.Device;
 using DD.FM;
 using DD.FM.Architecture;
-using DD.GDL.GUI.Actions;
 
-using CommunicationManager;
 using ParametersManager.Valorizations.Attributes;
 using ParametersManager.Valorizations.Configurations;
 using ParametersManager.Valorizations.Parameters;
-using ProtocolsManager;
-using ProtocolsManager.IOS;
-using ProtocolsManager.Resources;
 
-using ATV32ParametersManager;
-using ATV32ParametersManager.DataSources;
-using ATV32ParametersManager.AttributeFormat;
 
 using ATV32Protection;
 
 using ATV32DriveV1DeviceServices.Common;
-using ATV32DriveV1DeviceServices.Common.Interfaces;
-using ATV32DriveV1DeviceServices.Upload;
 
 namespace ATV32DriveV1DeviceServices.Download
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using ArchitectureLayer;
 using ArchitectureLayer.Architecture;
 using ArchitectureLayer.Architecture.Attributes;
 
@@ -9,7 +8,6 @@ using ATV32DriveV1DeviceServices.Common;
 using ATV32DriveV1DeviceServices.Upload;
 
 using DD.SysDev.Architecture;
-using DD.SysDev.Device;
 
 
 namespace ATV32DriveV1DeviceServices.Download

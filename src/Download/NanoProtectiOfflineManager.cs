@@ -1,22 +1,12 @@
 using System;
 
-using ArchitectureLayer.Architecture;
-using ArchitectureLayer.Services;
 
-using DD.GDL.GUI.Actions;
 using DD.SysDev.Architecture;
-using DD.SysDev.Device;
 
-using DD.FM;
-using DD.FM.Architecture;
 
 using ParametersManager.Valorizations.Attributes;
 using ParametersManager.Valorizations.Attributes.Mixed;
-using ParametersManager.Valorizations.Configurations;
-using ParametersManager.Valorizations.DataSources;
-using ParametersManager.Valorizations.Parameters;
 
-using CommunicationManager;
 
 namespace ATV32DriveV1DeviceServices.Download
 {
