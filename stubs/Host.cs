@@ -76,7 +76,8 @@ namespace HostStandIn
 
     /// <summary>
     /// The host's one entry. Drive file lines: PARAM=raw or label (a RAM register), status=, velocity=,
-    /// timeout=yes, link=ModbusSL, file ID=hex, nofile ID, identification=w0,w1,w2.
+    /// timeout=yes, link=ModbusSL, file ID=hex, nofile ID, noregister PARAM,
+    /// identification=w0,w1,w2.
     /// Configuration file lines: an element path MDL#..|ATB#x=value, PARAM=value (RAM Value),
     /// file VARIANT ID=hex, logic.program=hex, logic.download=refuse.
     /// </summary>
@@ -171,6 +172,7 @@ namespace HostStandIn
                 else if (key == "identification") SimulatedDrive.Identification = text.Split(',').Select(w => (ushort)Number(w)).ToArray();
                 else if (key.StartsWith("file ")) SimulatedDrive.Files[key.Substring(5)] = Hex(text);
                 else if (key.StartsWith("nofile ")) SimulatedDrive.Files.Remove(key.Substring(7));
+                else if (key.StartsWith("noregister ")) SimulatedDrive.Registers.Remove(AddressOf(key.Substring(11)));
                 else
                 {
                     // The RAM attribute converts a label to its raw value; the model itself is left as it was.

@@ -86,5 +86,33 @@ namespace ATV32DriveV1DeviceServices.Tests
             Assert.Equal(new byte[] { 0x0A, 0x00, 0x09 }, drive.Host.SimulatedDrive.Files["0.0.10.0"]);
             Assert.Equal(passwordAfter, drive.Register("COD"));
         }
+
+        [Fact]
+        public void UnreadableTransferRightsAreShownAndNothingIsStored()
+        {
+            object[] result;
+            Drive drive = Store(new[] { "noregister DLR" }, new[] { "file V1 0.0.10.0=0A0009" }, "yes", out result);
+
+            Assert.False((bool)result[0]);
+            Assert.Contains("ErrorMessageDisplayPanel: Error1003", drive.Output);
+            Assert.Equal(new byte[] { 0x0A, 0x00, 0x01 }, drive.Host.SimulatedDrive.Files["0.0.10.0"]);
+            Assert.Equal(0, drive.Host.Protocols.Connections);
+        }
+
+        [Fact]
+        public void CompatibilityReadsGiveTheConfigurationsAndTheDrivesValues()
+        {
+            Drive drive = new Drive(new[] { "NCV=7" }, new[] { "NCV=9" });
+            var check = new Common.CheckForTransfertCompability(drive.Host.Drive, 1, "DownloadDevice");
+
+            ushort[] configuration = check.GetDeviceCompatibilityDatas();
+            ushort[] device = check.GetDriveCompatibilityDatas();
+
+            Assert.Equal(9, configuration[0]);
+            Assert.Equal(7, device[0]);
+            Assert.Equal(0x4154, configuration[5]);
+            Assert.Equal(configuration[5], device[5]);
+            Assert.Equal(19, device.Length);
+        }
     }
 }

@@ -84,5 +84,21 @@ namespace ATV32DriveV1DeviceServices.Tests
             Assert.True(((ATV32ParametersManager.ATV32ParametersManagerBrick)drive.Host.Parameters).ConsistencyEnabled);
             Assert.True(((ATV32ParametersManager.ATV32ParametersManagerBrick)drive.Host.Parameters).ConfigurationUpdateEnabled);
         }
+
+        [Fact]
+        public void ANamedProfinetBoardHasItsMonitoringGroupRead()
+        {
+            string[] profinet = { "MDL#Topology|CFG#System_Temp|CFG#Drive_Temp|CFG#ATV32OB_Temp|PRM#ATV32OB_Identification|ATB#ATV32OB_Name=Profinet" };
+            foreach (string service in new[] { "UploadDevice", "UploadBasicDevice" })
+            {
+                Drive named = new Drive(new[] { "PNST=7" }, profinet);
+                Assert.True((bool)named.Run("", service)[0]);
+                Assert.Equal("7", named.Ram("PNST"));
+
+                Drive unnamed = new Drive(new[] { "PNST=7" });
+                unnamed.Run("", service);
+                Assert.Equal("0", unnamed.Ram("PNST"));
+            }
+        }
     }
 }
