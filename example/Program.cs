@@ -28,8 +28,14 @@ public static class Program
         }
         Host host = Host.Start(typeof(ATV32DriveV1DeviceServices.Common.IOCConnection).Assembly, driveFile, configurationFile);
         List<string> before = host.Snapshot();
-        object[] result = host.Run(args[0], arguments.ToArray());
-        Console.WriteLine("Result: " + Format(result));
+        try
+        {
+            Console.WriteLine("Result: " + Format(host.Run(args[0], arguments.ToArray())));
+        }
+        catch (Exception failure)
+        {
+            Console.WriteLine("Failed: " + failure.GetType().Name + ": " + failure.Message);
+        }
         Console.WriteLine("Changes:");
         foreach (string change in Host.Changes(before, host.Snapshot()))
         {
