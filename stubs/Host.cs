@@ -175,12 +175,9 @@ namespace HostStandIn
                 else if (key.StartsWith("noregister ")) SimulatedDrive.Registers.Remove(AddressOf(key.Substring(11)));
                 else
                 {
-                    // The RAM attribute converts a label to its raw value; the model itself is left as it was.
+                    // The RAM attribute converts a label to its raw value.
                     AttributeBase value = (AttributeBase)Parameters.GetAttribute("MDL#DeviceParameters|CFG#RAM|PRM#" + key + "|ATB#Value");
-                    object before = value.AsObject();
-                    value.ChangeFromString(this, text);
-                    SimulatedDrive.Registers[AddressOf(key)] = unchecked((ushort)Convert.ToInt64(value.AsObject()));
-                    value.ChangeFrom(this, before);
+                    SimulatedDrive.Registers[AddressOf(key)] = unchecked((ushort)Convert.ToInt64(value.ToValue(text)));
                 }
             }
         }

@@ -120,15 +120,15 @@ namespace ParametersManager.Valorizations.Attributes
         {
             DataType = dataType;
             Labels = labels;
-            value = defaultValue = Convert(text);
+            value = defaultValue = ToValue(text);
         }
 
         public Type DataType { get; private set; }
         public IDictionary<long, string> Labels { get; private set; }
 
-        public void ChangeFrom(object sender, object newValue) { value = Convert(newValue); }
-        public void ChangeFromString(object sender, string newValue) { value = Convert(newValue); }
-        public void Reset() { value = Convert(defaultValue); }
+        public void ChangeFrom(object sender, object newValue) { value = ToValue(newValue); }
+        public void ChangeFromString(object sender, string newValue) { value = ToValue(newValue); }
+        public void Reset() { value = ToValue(defaultValue); }
         public object AsObject() { return value; }
         public string AsDisplayedValue() { return AsString(); }
 
@@ -166,7 +166,8 @@ namespace ParametersManager.Valorizations.Attributes
             return DataType == typeof(short) || DataType == typeof(ushort) ? 2 : DataType == typeof(bool) ? 1 : 4;
         }
 
-        private object Convert(object newValue)
+        /// <summary>The value converted to this attribute's type; a label gives its raw value.</summary>
+        public object ToValue(object newValue)
         {
             if (DataType == typeof(List<string>))
             {

@@ -40,10 +40,10 @@ namespace HostStandIn
                     return Ok(null);
                 case "ReadNonConsecutiveObjects":
                     ushort[] addresses = (ushort[])args[2];
-                    ushort missing = addresses.FirstOrDefault(a => !Registers.ContainsKey(a));
-                    if (addresses.Any(a => !Registers.ContainsKey(a)))
+                    ushort[] missing = addresses.Where(a => !Registers.ContainsKey(a)).ToArray();
+                    if (missing.Length > 0)
                     {
-                        return Fail("no object at " + missing);
+                        return Fail("no object at " + missing[0]);
                     }
                     return Ok(addresses.Select(a => Registers[a]).ToArray());
                 case "CheckDeviceCompatibility":
