@@ -197,7 +197,7 @@ namespace HostStandIn
                 else
                 {
                     string path = key.StartsWith("MDL#") ? key : "MDL#DeviceParameters|CFG#RAM|PRM#" + key + "|ATB#Value";
-                    IAttribute attribute = (path.StartsWith("MDL#Environment") || path.StartsWith("MDL#ExtraDataPM") ? ExtraData : Parameters).GetAttribute(path);
+                    IAttribute attribute = Attribute(path);
                     if (attribute == null)
                     {
                         throw new ArgumentException("No element " + path);
@@ -205,6 +205,12 @@ namespace HostStandIn
                     attribute.ChangeFromString(this, setting.Value);
                 }
             }
+        }
+
+        /// <summary>An attribute of any model by its element path.</summary>
+        public IAttribute Attribute(string path)
+        {
+            return (path.StartsWith("MDL#Environment") || path.StartsWith("MDL#ExtraDataPM") ? ExtraData : Parameters).GetAttribute(path);
         }
 
         /// <summary>Every model attribute and file, and the drive's state, one line each.</summary>

@@ -42,7 +42,7 @@ namespace ATV32DriveV1DeviceServices.Tests
 
         public string Model(string path)
         {
-            return (path.StartsWith("MDL#Environment") || path.StartsWith("MDL#ExtraDataPM") ? Host.ExtraData : Host.Parameters).GetAttribute(path).AsString();
+            return Host.Attribute(path).AsString();
         }
 
         public string Ram(string parameterId)
