@@ -9,7 +9,7 @@ namespace HostStandIn
 {
     public class SimulatedDrive
     {
-        /// <summary>Indexes 5 to 7 of the compatibility block are the product name, not registers.</summary>
+        /// <summary>Slots 5 to 7 of the compatibility block (bytes 10 to 15) are the product name, not registers.</summary>
         private static readonly byte[] ProductName = { (byte)'A', (byte)'T', (byte)'V', (byte)'3', (byte)'2', 0x00 };
 
         public readonly SortedDictionary<ushort, ushort> Registers = new SortedDictionary<ushort, ushort>();
