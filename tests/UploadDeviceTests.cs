@@ -33,18 +33,18 @@ namespace ATV32DriveV1DeviceServices.Tests
         [Fact]
         public void ActiveConfigurationFileIsCopiedAndItsOwnCopySkipped()
         {
-            Drive drive = new Drive(new[] { "CNFS=CNF1", "CNF1=LI1", "file 0.1.10.0=0A0177", "file 0.2.10.0=0A0277", "file 0.3.10.0=0A0377" });
+            Drive drive = new Drive(new[] { "CNFS=CNF1", "CNF1=LI1", "file 0.0.10.0=0A0077", "file 0.1.10.0=0A0177", "file 0.2.10.0=0A0277", "file 0.3.10.0=0A0377" });
 
             drive.Run("", "UploadDevice");
 
             var model = drive.Host.Parameters.GetModel("DeviceParameters");
             Assert.Equal(new byte[] { 0x0A, 0x01, 0x77 }, model.GetFileContent("0.1.10.0", "V1"));
-            Assert.Equal(new byte[] { 0x0A, 0x01, 0x77 }, model.GetFileContent("0.2.10.0", "V1"));
+            Assert.Equal(new byte[] { 0x0A, 0x00, 0x77 }, model.GetFileContent("0.2.10.0", "V1"));
             Assert.Equal(new byte[] { 0x0A, 0x03, 0x77 }, model.GetFileContent("0.3.10.0", "V1"));
 
-            Drive oneConfiguration = new Drive(new[] { "file 0.1.10.0=0A0177", "file 0.3.10.0=0A0377" });
+            Drive oneConfiguration = new Drive(new[] { "file 0.0.10.0=0A0077", "file 0.1.10.0=0A0177", "file 0.3.10.0=0A0377" });
             oneConfiguration.Run("", "UploadDevice");
-            Assert.Equal(new byte[] { 0x0A, 0x01, 0x01 }, oneConfiguration.Host.Parameters.GetModel("DeviceParameters").GetFileContent("0.1.10.0", "V1"));
+            Assert.Equal(new byte[] { 0x0A, 0x00, 0x77 }, oneConfiguration.Host.Parameters.GetModel("DeviceParameters").GetFileContent("0.1.10.0", "V1"));
             Assert.Equal(new byte[] { 0x0A, 0x03, 0x01 }, oneConfiguration.Host.Parameters.GetModel("DeviceParameters").GetFileContent("0.3.10.0", "V1"));
         }
 

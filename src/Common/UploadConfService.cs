@@ -724,7 +724,7 @@ namespace ATV32DriveV1DeviceServices.Common
             parameters.DisableConfigurationUpdate(true);
 
             short activeConfId = (short)(((IAttribute)(cnfsParam.GetAttribute(VALUE))).AsObject());
-            const short fileNameIsInDevice = 0;
+            const short fileNameIsInDevice = (short)CONFID.NONE;
 
             IList <FileId> fileListToUpload = this.GetFilesListToUpload(activeConfId, fileIds);
 
@@ -820,8 +820,8 @@ namespace ATV32DriveV1DeviceServices.Common
                             {
                                 this.UpdateFileWithData(fileIdentifier, fileVersion, values);
 
-                                // A file with configuration id 0 stands for the active
-                                // configuration. Its data is also copied into the
+                                // The drive's working file (no configuration id) stands for the
+                                // active configuration. Its data is also copied into the
                                 // per-configuration file that GetAssociatedActiveConf returns for
                                 // activeConfId. GetFilesListToUpload left that configuration's own
                                 // files out, so this copy is what fills them.
@@ -1597,7 +1597,7 @@ namespace ATV32DriveV1DeviceServices.Common
 
                 // In one-configuration mode, CONF1 and CONF2 files are never read. Files whose
                 // configuration id equals the active id are also skipped, because UploadFiles
-                // fills them from the configuration-0 file. Duplicates are dropped through
+                // fills them from the drive's working file. Duplicates are dropped through
                 // Contains, which uses FileId's own equality.
                 if ((isOneConfMode && ((cnfId == CONFID.CONF1) || (cnfId == CONFID.CONF2))) == false)
                 {
