@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using Xunit;
 
 namespace ATV32DriveV1DeviceServices.Tests
@@ -113,6 +115,26 @@ namespace ATV32DriveV1DeviceServices.Tests
             Assert.Equal(0x4154, configuration[5]);
             Assert.Equal(configuration[5], device[5]);
             Assert.Equal(19, device.Length);
+        }
+
+        [Fact]
+        public void TheSafetyQuestionShowsTheModelsTextAndGivesTheUsersAnswer()
+        {
+            var check = new Common.CheckForTransfertCompability(new Drive().Host.Drive, 1, "DownloadDevice");
+            TextWriter output = Console.Out;
+            StringWriter printed = new StringWriter();
+            Console.SetOut(printed);
+            Console.SetIn(new StringReader("ok\ncancel\n"));
+            try
+            {
+                Assert.True(check.ShowQuestionBox("DownloadDevice"));
+                Assert.False(check.ShowQuestionBox("DownloadDevice"));
+            }
+            finally
+            {
+                Console.SetOut(output);
+            }
+            Assert.Contains("[safety popup] The drive only partly fits this configuration.", printed.ToString());
         }
     }
 }
