@@ -230,7 +230,6 @@ namespace ParametersManager.Valorizations.Attributes
                 case "Int16": return new Int16Attribute(text, labels);
                 case "UInt16": return new UInt16Attribute(text, labels);
                 case "UInt32": return new UInt32Attribute(text);
-                case "Int32": return new Int32Attribute(text);
                 case "Double": return new DoubleAttribute(text);
                 case "ListOfStrings": return new ListOfStringsAttribute(text);
                 case "Int16Enum": return new ParametersManager.Valorizations.Attributes.Enum.Int16EnumAttribute(text, labels);
@@ -245,7 +244,6 @@ namespace ParametersManager.Valorizations.Attributes
     public class BooleanAttribute : AttributeBase { public BooleanAttribute(string text) : base(typeof(bool), text, null) { } }
     public class Int16Attribute : AttributeBase { public Int16Attribute(string text, IDictionary<long, string> labels) : base(typeof(short), text, labels) { } }
     public class UInt32Attribute : AttributeBase { public UInt32Attribute(string text) : base(typeof(uint), text, null) { } }
-    public class Int32Attribute : AttributeBase { public Int32Attribute(string text) : base(typeof(int), text, null) { } }
     public class DoubleAttribute : AttributeBase { public DoubleAttribute(string text) : base(typeof(double), text, null) { } }
     public class ListOfStringsAttribute : AttributeBase { public ListOfStringsAttribute(string text) : base(typeof(List<string>), text, null) { } }
 

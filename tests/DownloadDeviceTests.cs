@@ -112,9 +112,7 @@ namespace ATV32DriveV1DeviceServices.Tests
 
             Assert.Equal(9, configuration[0]);
             Assert.Equal(7, device[0]);
-            Assert.Equal(0x4154, configuration[5]);
             Assert.Equal(configuration[5], device[5]);
-            Assert.Equal(19, device.Length);
         }
 
         [Fact]

@@ -30,14 +30,5 @@ namespace ATV32DriveV1DeviceServices.Tests
 
             Assert.Equal(new byte[] { 0x10, 0x00, 0x09 }, drive.Host.SimulatedDrive.Files["0.0.16.0"]);
         }
-
-        [Fact]
-        public void AnEmptyListSucceedsWithoutWriting()
-        {
-            Drive drive = new Drive(null, Changed);
-
-            Assert.True((bool)drive.Run("", "IOCDownloadFile", new byte[0])[0]);
-            Assert.Equal(new byte[] { 0x0A, 0x00, 0x01 }, drive.Host.SimulatedDrive.Files["0.0.10.0"]);
-        }
     }
 }

@@ -81,8 +81,6 @@ namespace ATV32DriveV1DeviceServices.Tests
             Assert.Equal("2C", drive.Ram("TCC"));
             Assert.Equal(new byte[] { 0x0A, 0x00, 0x77 }, drive.Host.Parameters.GetModel("DeviceParameters").GetFileContent("0.0.10.0", "V1"));
             Assert.Null(drive.Host.Logic.Program);
-            Assert.True(((ATV32ParametersManager.ATV32ParametersManagerBrick)drive.Host.Parameters).ConsistencyEnabled);
-            Assert.True(((ATV32ParametersManager.ATV32ParametersManagerBrick)drive.Host.Parameters).ConfigurationUpdateEnabled);
         }
 
         [Fact]

@@ -18,11 +18,11 @@ namespace ATV32Protection
         }
 
         /// <summary>
-        /// Reads DLR and ULR from the connected drive; throws when the drive cannot be read.
+        /// Reads DLR from the connected drive; throws when the drive cannot be read.
         /// </summary>
         public TransferRights ReadTransferRightsOnline()
         {
-            return new TransferRights { DLR = ReadOnline("DLR"), ULR = ReadOnline("ULR") };
+            return new TransferRights { DLR = ReadOnline("DLR") };
         }
 
         private int ReadOnline(string parameterId)

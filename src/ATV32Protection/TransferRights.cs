@@ -1,12 +1,10 @@
 namespace ATV32Protection
 {
     /// <summary>
-    /// The drive's download (DLR) and upload (ULR) rights levels.
+    /// The drive's download rights level (DLR).
     /// </summary>
     public class TransferRights
     {
         public int DLR { get; set; }
-
-        public int ULR { get; set; }
     }
 }
