@@ -76,8 +76,8 @@ namespace HostStandIn
 
     /// <summary>
     /// The host's one entry. Drive file lines: PARAM=raw or label (a RAM register), status=, velocity=,
-    /// timeout=yes, link=ModbusSL, file ID=hex, nofile ID, noregister PARAM,
-    /// identification=w0,w1,w2.
+    /// timeout=yes, link=ModbusSL, linkinfo=N (empty: none), mismatch=N, opens=N, file ID=hex,
+    /// nofile ID, noregister PARAM, identification=w0,w1,w2.
     /// Configuration file lines: an element path MDL#..|ATB#x=value, PARAM=value (RAM Value),
     /// file VARIANT ID=hex, logic.program=hex, logic.download=refuse.
     /// </summary>
@@ -169,6 +169,9 @@ namespace HostStandIn
                 else if (key == "velocity") SimulatedDrive.Velocity = (ushort)Number(text);
                 else if (key == "timeout") Protocols.InTimeout = text == "yes";
                 else if (key == "link") Protocols.PhysicalProtocol = text;
+                else if (key == "linkinfo") Protocols.UserConnectionInfo = text.Length == 0 ? null : new object[] { (byte)Number(text) };
+                else if (key == "mismatch") SimulatedDrive.MismatchAnswer = (byte)Number(text);
+                else if (key == "opens") SimulatedDrive.OpensLeft = (int)Number(text);
                 else if (key == "identification") SimulatedDrive.Identification = text.Split(',').Select(w => (ushort)Number(w)).ToArray();
                 else if (key.StartsWith("file ")) SimulatedDrive.Files[key.Substring(5)] = Hex(text);
                 else if (key.StartsWith("nofile ")) SimulatedDrive.Files.Remove(key.Substring(7));

@@ -1,5 +1,6 @@
 // Stand-in for the host's protocols manager: the active protocol, a reentrant lock, a time-out flag
-// and the connection; communication services go to the simulated drive.
+// and the connections (an exclusive one is closed only by a disconnect naming its link);
+// communication services go to the simulated drive.
 using System.Threading;
 
 namespace DD.ProtMgr.Architecture
@@ -31,6 +32,7 @@ namespace HostStandIn
         private readonly SimulatedDrive drive;
         private Thread lockOwner;
         private int lockCount;
+        private object exclusiveLink;
 
         public ProtocolsManager(SimulatedDrive drive)
         {
@@ -43,11 +45,13 @@ namespace HostStandIn
         public string PhysicalProtocol { get; set; }
         public bool InTimeout { get; set; }
         public int Connections { get; private set; }
+        /// <summary>The link the user chose (its first element), or null when none.</summary>
+        public object[] UserConnectionInfo = { (byte)1 };
 
         public string GetActiveProtocol() { return ActiveProtocol; }
         public string GetWorkingPhysicalProtocol() { return PhysicalProtocol; }
         public string CurrentPhysicalProtocolId { get { return PhysicalProtocol; } }
-        public object[] GetUserConnectionInfoAsObjects() { return new object[] { (byte)1 }; }
+        public object[] GetUserConnectionInfoAsObjects() { return UserConnectionInfo; }
 
         public object[] Connect()
         {
@@ -59,7 +63,11 @@ namespace HostStandIn
             return new object[] { true, LocalAddress };
         }
 
-        public object[] Connect(bool exclusive, object[] connectionInfo) { return Connect(); }
+        public object[] Connect(bool exclusive, object[] connectionInfo)
+        {
+            exclusiveLink = connectionInfo[0];
+            return Connect();
+        }
 
         public object[] Disconnect()
         {
@@ -72,7 +80,10 @@ namespace HostStandIn
 
         public object[] Disconnect(byte localAddress) { return Disconnect(); }
         public object[] Disconnect(object[] arguments) { return Disconnect(); }
-        public object[] Disconnect(bool exclusive, object[] connectionInfo) { return Disconnect(); }
+        public object[] Disconnect(bool exclusive, object[] connectionInfo)
+        {
+            return Equals(connectionInfo[0], exclusiveLink) ? Disconnect() : new object[] { false, "no connection on " + connectionInfo[0] };
+        }
 
         public bool LockProtocol()
         {

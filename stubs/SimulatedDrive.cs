@@ -20,6 +20,11 @@ namespace HostStandIn
         /// <summary>Registers of the 19 compatibility slots in block order; 0 marks a product-name slot.</summary>
         public ushort[] CompatibilityAddresses = new ushort[19];
         public string OpenFor;
+        /// <summary>The status the drive answers to a compatibility block that differs from its own
+        /// (1 error, 2 ask the user, 4 not compatible).</summary>
+        public byte MismatchAnswer = 1;
+        /// <summary>How many more opens of its system the drive accepts before it answers busy; -1 for any.</summary>
+        public int OpensLeft = -1;
 
         public object[] Execute(string serviceId, object[] args)
         {
@@ -49,7 +54,7 @@ namespace HostStandIn
                 case "CheckDeviceCompatibility":
                     byte[] own = CompatibilityBlock();
                     byte[] asked = (byte[])args[3];
-                    return Ok(new object[] { (byte)0, asked.SequenceEqual(own) ? asked : own });
+                    return Ok(asked.SequenceEqual(own) ? new object[] { (byte)0, asked } : new object[] { MismatchAnswer, own });
                 case "GetDeviceCompatibility":
                     return Ok(new object[] { (byte)0, CompatibilityBlock() });
                 case "ReadIdentificationObject":
@@ -59,6 +64,11 @@ namespace HostStandIn
                     {
                         return Fail("not this device");
                     }
+                    if (OpensLeft == 0)
+                    {
+                        return Fail("busy");
+                    }
+                    OpensLeft = OpensLeft > 0 ? OpensLeft - 1 : OpensLeft;
                     OpenFor = (bool)args[2] ? "download" : "upload";
                     return Ok(null);
                 case "CloseSystem":

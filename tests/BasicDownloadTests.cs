@@ -33,6 +33,15 @@ namespace ATV32DriveV1DeviceServices.Tests
         }
 
         [Fact]
+        public void ADriveThatWillNotReopenAfterTheFilesFailsTheStore()
+        {
+            Drive drive = new Drive(new[] { "opens=1" }, Changed);
+
+            Assert.False((bool)drive.Run("", "DownloadBasicDevice")[0]);
+            Assert.Equal(1, drive.Register("ADD"));
+        }
+
+        [Fact]
         public void FirmwareAndOptionBoardChooseFilesAndGroups()
         {
             Drive offList = Store(FIRMWARE + "V1.2IEXX", "ETHM=5",
@@ -72,6 +81,10 @@ namespace ATV32DriveV1DeviceServices.Tests
             Assert.False((bool)safety.Run("", "DownloadBasicDevice")[0]);
             Assert.Contains("cannot be stored into the drive", safety.Output);
             Assert.Equal(1, safety.Register("ADD"));
+
+            Drive safeMaximumSpeed = new Drive(new[] { "SFTY=1", "SMSS=ACTIVE" }, Changed);
+            Assert.False((bool)safeMaximumSpeed.Run("", "DownloadBasicDevice")[0]);
+            Assert.Equal(1, safeMaximumSpeed.Register("ADD"));
 
             Drive dlr2 = new Drive(new[] { "DLR=2" }, Changed);
             Assert.False((bool)dlr2.Run("", "DownloadBasicDevice")[0]);

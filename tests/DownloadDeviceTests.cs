@@ -47,6 +47,10 @@ namespace ATV32DriveV1DeviceServices.Tests
             Assert.Contains("cannot be stored into the drive", safety.Output);
             Assert.False((bool)result[0]);
 
+            Drive safeMaximumSpeed = Store(new[] { "SFTY=1", "SMSS=ACTIVE" }, changed, "yes", out result);
+            Assert.Contains("cannot be stored into the drive", safeMaximumSpeed.Output);
+            Assert.False((bool)result[0]);
+
             Drive answeredNo = Store(null, changed, "no", out result);
             Assert.False((bool)result[0]);
 
@@ -58,11 +62,27 @@ namespace ATV32DriveV1DeviceServices.Tests
             Assert.Contains("ErrorMessageDisplayPanel: Error1009", logicRefuses.Output);
             Assert.DoesNotContain("[message box]", logicRefuses.Output);
 
-            foreach (Drive drive in new[] { unfit, safety, answeredNo, dlr2, logicRefuses })
+            foreach (Drive drive in new[] { unfit, safety, safeMaximumSpeed, answeredNo, dlr2, logicRefuses })
             {
                 Assert.Equal(0, drive.Register("CHM"));
                 Assert.Equal(new byte[] { 0x0A, 0x00, 0x01 }, drive.Host.SimulatedDrive.Files["0.0.10.0"]);
             }
+        }
+
+        [Fact]
+        public void ADriveThatAsksLetsTheUserDecideTheStore()
+        {
+            object[] result;
+            string[] unsynchronized = { SYNCHRONIZED, "NCV=9", "file V1 0.0.10.0=0A0009" };
+
+            Drive accepted = Store(new[] { "mismatch=2" }, unsynchronized, "ok\nyes", out result);
+            Assert.True((bool)result[0]);
+            Assert.Equal(new byte[] { 0x0A, 0x00, 0x09 }, accepted.Host.SimulatedDrive.Files["0.0.10.0"]);
+
+            Drive cancelled = Store(new[] { "mismatch=2" }, unsynchronized, "cancel\nyes", out result);
+            Assert.False((bool)result[0]);
+            Assert.Contains("ErrorMessageDisplayPanel: CONF_ASKUSER", cancelled.Output);
+            Assert.Equal(new byte[] { 0x0A, 0x00, 0x01 }, cancelled.Host.SimulatedDrive.Files["0.0.10.0"]);
         }
 
         [Fact]
@@ -99,6 +119,23 @@ namespace ATV32DriveV1DeviceServices.Tests
             Assert.Contains("ErrorMessageDisplayPanel: Error1003", drive.Output);
             Assert.Equal(new byte[] { 0x0A, 0x00, 0x01 }, drive.Host.SimulatedDrive.Files["0.0.10.0"]);
             Assert.Equal(0, drive.Host.Protocols.Connections);
+        }
+
+        [Fact]
+        public void AnUnreadablePasswordFailsTheUnlockEvenWhenASubDeviceUnlocks()
+        {
+            object[] result;
+            string[] unreadable = { "DLR=1", "noregister COD" };
+            string[] changed = { "file V1 0.0.10.0=0A0009" };
+
+            Drive alone = Store(unreadable, changed, "yes", out result);
+            Assert.False((bool)result[0]);
+            Assert.Contains("ErrorMessageDisplayPanel: Error1002", alone.Output);
+
+            Drive withSubDevice = new Drive(unreadable, changed);
+            withSubDevice.Host.Drive.SubDevices["sub"] = new Drive().Host.Drive;
+            Assert.False((bool)withSubDevice.Run("yes", "DownloadDevice")[0]);
+            Assert.Equal(new byte[] { 0x0A, 0x00, 0x01 }, withSubDevice.Host.SimulatedDrive.Files["0.0.10.0"]);
         }
 
         [Fact]

@@ -28,6 +28,10 @@ namespace ATV32DriveV1DeviceServices.Tests
             Assert.Equal("MDL#DeviceParameters|CFG#RAM|PRM#FRH",
                 drive.Model("MDL#ExtraDataPM|CFG#FastStandardTriggers|CFG#FastStandardTrigger1|PRM#Condition1|ATB#ParameterPath"));
             Assert.Contains("[scope] reloaded", drive.Output);
+
+            drive.Host.ApplyDriveFile(new[] { "BNS=0", "nofile 0.0.25.0" });
+            Assert.True((bool)drive.Run("", "UploadDevice")[0]);
+            Assert.Null(drive.Host.Logic.Program);
         }
 
         [Fact]
@@ -96,6 +100,23 @@ namespace ATV32DriveV1DeviceServices.Tests
                 Drive unnamed = new Drive(new[] { "PNST=7" });
                 unnamed.Run("", service);
                 Assert.Equal("0", unnamed.Ram("PNST"));
+            }
+
+            Drive fileFails = new Drive(new[] { "PNST=7", "nofile 0.0.18.0" }, profinet);
+            Assert.False((bool)fileFails.Run("", "UploadBasicDevice")[0]);
+        }
+
+        [Fact]
+        public void TheSerialLinksOwnConnectionIsClosed()
+        {
+            foreach (string service in new[] { "UploadDevice", "UploadBasicDevice" })
+            {
+                Drive serial = new Drive(new[] { "link=ModbusSL" });
+                Assert.True((bool)serial.Run("", service)[0]);
+                Assert.Equal(0, serial.Host.Protocols.Connections);
+
+                Drive noLinkInformation = new Drive(new[] { "link=ModbusSL", "linkinfo=" });
+                Assert.True((bool)noLinkInformation.Run("", service)[0]);
             }
         }
     }

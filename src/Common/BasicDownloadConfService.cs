@@ -404,7 +404,7 @@ namespace ATV32DriveV1DeviceServices.Common
             // CloseSystem runs on every path, including after a failed open.
             this.CloseSystem(this.actId);
 
-            return fileWritten;
+            return fileWritten && connected;
         }
 
         /// <summary>
@@ -447,9 +447,9 @@ namespace ATV32DriveV1DeviceServices.Common
         /// </summary>
         protected object[] ProtectionUnlock(IDeviceBrick device, int currentAction)
         {
-            // With no unlock service anywhere, the result defaults to { true }. Otherwise the last
-            // device unlocked decides the result, so an earlier failure can be overwritten by a
-            // later success.
+            // With no unlock service anywhere, the result defaults to { true }. Otherwise the
+            // first device whose unlock failed decides the result, or the last one when all
+            // succeeded.
             object[] result = new object[] { true };
             if (device.SynchronousServiceExists("ATV32ProtectionUnlock"))
             {
@@ -461,7 +461,8 @@ namespace ATV32DriveV1DeviceServices.Common
             {
                 if (subDevice.SynchronousServiceExists("ATV32ProtectionUnlock"))
                 {
-                    result = (object[])subDevice.ExecuteSynchronousDeviceService("ATV32ProtectionUnlock", new object[] { currentAction });
+                    object[] subDeviceResult = (object[])subDevice.ExecuteSynchronousDeviceService("ATV32ProtectionUnlock", new object[] { currentAction });
+                    result = (bool)result[0] ? subDeviceResult : result;
                 }
             }
 

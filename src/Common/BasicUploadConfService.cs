@@ -673,7 +673,8 @@ namespace ATV32DriveV1DeviceServices.Common
             ushort[] serialNumber = null;
 
             // Each read opens its own connection. The lock and the connection are always released
-            // in the finally block, whatever the read returns.
+            // in the finally block, whatever the read returns; without the lock, the connection
+            // is closed at once.
             object[] connectResult = protocolsManager.Connect();
 
             // When the connection fails, or the lock is not obtained, the method returns null.
@@ -724,6 +725,10 @@ namespace ATV32DriveV1DeviceServices.Common
                         protocolsManager.ReleaseProtocolLock();
                         protocolsManager.Disconnect();
                     }
+                }
+                else
+                {
+                    protocolsManager.Disconnect();
                 }
             }
             return serialNumber;
@@ -888,11 +893,9 @@ namespace ATV32DriveV1DeviceServices.Common
                 uploadConnInfo = protocolsManager.GetUserConnectionInfoAsObjects();
                 if ((uploadConnInfo != null) && (uploadConnInfo.Length != 0))
                 {
-                    uploadConnInfo = protocolsManager.Connect(true, new[] { uploadConnInfo[0], 20000 });			
-       
                     // The connection result is kept as the current connection id for the rest of
-                    // the transfer.
-                    ConnectionId = uploadConnInfo;
+                    // the transfer; the connection info is kept for the disconnect.
+                    ConnectionId = protocolsManager.Connect(true, new[] { uploadConnInfo[0], 20000 });
                 }
             }
             serviceResult[0] = UploadParameterFromDevice();
@@ -906,7 +909,7 @@ namespace ATV32DriveV1DeviceServices.Common
 
             // The disconnect runs only when a connection was attempted above. When no connection
             // info was available, no disconnect is made.
-            if (protocolsManager.GetWorkingPhysicalProtocol() == MODBUS_SL_ID && uploadConnInfo != null)
+            if (protocolsManager.GetWorkingPhysicalProtocol() == MODBUS_SL_ID && uploadConnInfo != null && uploadConnInfo.Length != 0)
             {
                 protocolsManager.Disconnect(true, new[] { uploadConnInfo[0], 12000 });
             }
@@ -1082,8 +1085,9 @@ namespace ATV32DriveV1DeviceServices.Common
                     // check results
                     if (result1 != null)
                     {
-                        // The Profinet read result replaces the status gathered so far.
-                        fileUploadStat = (bool)result1[0];
+                        // A failed Profinet read fails the upload; a success keeps the status
+                        // gathered so far.
+                        fileUploadStat &= (bool)result1[0];
                     }
                 }
                 // notify progress
@@ -1167,14 +1171,15 @@ namespace ATV32DriveV1DeviceServices.Common
                                                                             currentAction);
             }
 
-            // Only direct sub devices are visited. The value returned is the result of the last
-            // device that ran the service, so earlier results are overwritten.
+            // Only direct sub devices are visited. The value returned is the first failed result,
+            // or the last device's result when all succeeded.
             foreach (IDeviceBrick subDevice in device.SubDevices.Values)
             {
                 if (subDevice.SynchronousServiceExists("ATV32ProtectionUnlock"))
                 {
-                    retValue = (object[])subDevice.ExecuteSynchronousDeviceService("ATV32ProtectionUnlock",
+                    object[] subDeviceResult = (object[])subDevice.ExecuteSynchronousDeviceService("ATV32ProtectionUnlock",
                                                                                    currentAction);
+                    retValue = (bool)retValue[0] ? subDeviceResult : retValue;
                 }
             }
 

@@ -263,10 +263,10 @@ namespace ATV32DriveV1DeviceServices.Common
                     if ((bool)result[0])
                     {
                         byte[] SplittedValue = (byte[])(((object[])result[1])[1]);
-                        // The drive echoes the data back. The answer is CONF_OK only when it has
-                        // the same length and every byte matches; any other outcome leaves the
-                        // answer at CONF_ERROR. The decoded settings are still returned when the
-                        // length matches but the bytes differ.
+                        // The drive echoes the data back. The answer is CONF_OK only when its
+                        // status byte is CONF_OK and the echo has the same length and every byte
+                        // matches. The decoded settings are still returned when the length
+                        // matches but the bytes differ.
                         if (SplittedValue != null && SplittedValue.Length == compatibilityDatas.Length)
                         {
                             // Starts false for an empty reply, so zero-length data never counts as
@@ -285,6 +285,13 @@ namespace ATV32DriveV1DeviceServices.Common
                                 answer = (byte)AnswerCodeEnum.CONF_OK;
                             }
                             CompatibilitySettings = parseCompatData(SplittedValue);
+                        }
+                        // A status byte other than CONF_OK is the drive's own answer (ask the
+                        // user, not compatible...), whatever the echo.
+                        byte status = (byte)(((object[])result[1])[0]);
+                        if (status != (byte)AnswerCodeEnum.CONF_OK)
+                        {
+                            answer = status;
                         }
                     }
                 }

@@ -618,13 +618,14 @@ namespace ATV32DriveV1DeviceServices.Common
                 ret = (object[])device.ExecuteSynchronousDeviceService("ATV32ProtectionUnlock", currentAction);
             }
 
-            // Each sub-device result overwrites the previous one, so the returned array reflects
-            // the last device that ran the unlock, not a failure earlier in the list.
+            // Every sub-device runs the unlock, but once one has failed, that failure is the
+            // result returned.
             foreach (IDeviceBrick subDevice in device.SubDevices.Values)
             {
                 if (subDevice.SynchronousServiceExists("ATV32ProtectionUnlock"))
                 {
-                    ret = (object[])subDevice.ExecuteSynchronousDeviceService("ATV32ProtectionUnlock", currentAction);
+                    object[] subDeviceResult = (object[])subDevice.ExecuteSynchronousDeviceService("ATV32ProtectionUnlock", currentAction);
+                    ret = (bool)ret[0] ? subDeviceResult : ret;
                 }
             }
 

@@ -86,7 +86,7 @@ namespace ATV32DriveV1DeviceServices.Common
             else
             {
                 //No free cell
-                if (maxSize == -1)
+                if (maxSize == -1 || count < maxSize)
                 {
                     count++;
                     Array.Resize<IParameter>(ref parameters, count);

@@ -459,6 +459,10 @@ namespace ATV32DriveV1DeviceServices.Common
                     this.protocolsManager.Disconnect();
                 }
             }
+            else if (objProt != null && objProt.Length > 0 && (bool)objProt[0])
+            {
+                this.protocolsManager.Disconnect();
+            }
             return returnValue;
         }
 
@@ -598,9 +602,8 @@ namespace ATV32DriveV1DeviceServices.Common
                     eventConnectConnection = protocolsManager.GetUserConnectionInfoAsObjects();
                     if (eventConnectConnection != null && eventConnectConnection.Length > 0)
                     {
-                        eventConnectConnection = protocolsManager.Connect(true, new object[] { eventConnectConnection[0], 20000 });
                         //Link between connect action and next receptions
-                        ConnectionId = eventConnectConnection;
+                        ConnectionId = protocolsManager.Connect(true, new object[] { eventConnectConnection[0], 20000 });
                     }
                 }
 
@@ -637,7 +640,7 @@ namespace ATV32DriveV1DeviceServices.Common
                 //END OF UPLOAD PHASE
 
 
-                if (protocolsManager.GetWorkingPhysicalProtocol() == MODBUS_SL_ID)
+                if (protocolsManager.GetWorkingPhysicalProtocol() == MODBUS_SL_ID && eventConnectConnection != null && eventConnectConnection.Length > 0)
                 {
                     protocolsManager.Disconnect(true, new object[] { eventConnectConnection[0], 12000 });
                 }
@@ -737,6 +740,8 @@ namespace ATV32DriveV1DeviceServices.Common
             uint progressCounter = 2;
 
             List<String> updatedFiles = new List<string>();
+            // Only a logic program read by this upload may become the current one.
+            this.atvlogicFileBuffer = null;
             if (bnsParameter != null)
             {
                 IAttribute sizeAttr = bnsParameter.GetAttribute(VALUE);
@@ -769,9 +774,9 @@ namespace ATV32DriveV1DeviceServices.Common
 
             if (isSuccessOpenSystemForUpload)
             {
-                string fileVersion = String.Empty;
                 foreach (FileId fileId in fileListToUpload)
                 {
+                    string fileVersion = String.Empty;
                     string fileIdentifier = fileId.ToString();
 
                     CONFID cnfId = GetFileConfId(fileId);
@@ -883,7 +888,7 @@ namespace ATV32DriveV1DeviceServices.Common
                 object[] readMonitoringParamsProfinetParameters = this.ReadNonConsecutiveParameters(monitoringParamsProfinet, actId);
                 if (readMonitoringParamsProfinetParameters != null)
                 {
-                    refreshSucceeded = ((bool)readMonitoringParamsProfinetParameters[0]);
+                    refreshSucceeded &= ((bool)readMonitoringParamsProfinetParameters[0]);
                 }
             }
 
@@ -1342,10 +1347,10 @@ namespace ATV32DriveV1DeviceServices.Common
                     {
                         uint deviceParamNbOfdecimals = GetParameterNumberOfDecimal(captureVar);
                         double deviceParamValue = 0.0;
-                        short rawValue = 0;
+                        int rawValue = 0;
 
                         IAttribute captureVarValue = captureVar.GetAttribute(VALUE);
-                        if (captureVarValue != null && short.TryParse(captureVarValue.AsObject().ToString(), out rawValue))
+                        if (captureVarValue != null && int.TryParse(captureVarValue.AsObject().ToString(), out rawValue))
                         {
                             deviceParamValue = TransformRawValueToDisplayedValue(captureVar, deviceParamNbOfdecimals, rawValue);
                         }

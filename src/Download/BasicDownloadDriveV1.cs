@@ -355,7 +355,7 @@ namespace ATV32DriveV1DeviceServices.Download
 
         /// <summary>
         /// Returns true only when SFTY is "1" and SFFE is "0" and at least one monitored function
-        /// is active. STOS must be IDLE, and SS1S and SLSS must each be NO or IDLE. For example,
+        /// is active: STOS not IDLE, or SS1S, SLSS, SMSS or GDLS neither NO nor IDLE. For example,
         /// STOS=IDLE, SS1S=NO, SLSS=ACTIVE gives true.
         /// </summary>
         private bool CheckForSafetyStatus()
@@ -384,7 +384,9 @@ namespace ATV32DriveV1DeviceServices.Download
                 string no = "NO";
                 if ((stosString != idle) ||
                     ((ss1sString != no) && (ss1sString != idle)) ||
-                    ((slssString != no) && (slssString != idle)))
+                    ((slssString != no) && (slssString != idle)) ||
+                    ((smssString != string.Empty) && (smssString != no) && (smssString != idle)) ||
+                    ((gdlsString != string.Empty) && (gdlsString != no) && (gdlsString != idle)))
                 {
                     check = true;                                 
                 }              

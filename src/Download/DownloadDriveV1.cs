@@ -440,14 +440,15 @@ namespace ATV32DriveV1DeviceServices.Download
                     gdls = gdlsValueAttrib.AsString();
                 }
 
-                // Danger requires SFTY "1" and SFFE "0", plus either STOS not IDLE, or SS1S or
-                // SLSS being neither NO nor IDLE. For example, STOS=IDLE, SS1S=NO, SLSS=IDLE is
-                // not danger, but SLSS=ACTIVE is.
+                // Danger requires SFTY "1" and SFFE "0", plus either STOS not IDLE, or SS1S,
+                // SLSS, SMSS or GDLS (when read) being neither NO nor IDLE. For example,
+                // STOS=IDLE, SS1S=NO, SLSS=IDLE is not danger, but SLSS=ACTIVE is.
                 string IDLE = "IDLE";
                 string NO = "NO";
 
                 //Check for Low Level Active
-                if ((stos != IDLE) || ((ss1s != NO) && (ss1s != IDLE)) || ((slss != NO) && (slss != IDLE)))
+                if ((stos != IDLE) || ((ss1s != NO) && (ss1s != IDLE)) || ((slss != NO) && (slss != IDLE)) ||
+                    ((sms != string.Empty) && (sms != NO) && (sms != IDLE)) || ((gdls != string.Empty) && (gdls != NO) && (gdls != IDLE)))
                 {
                     //Danger
                     isDanger = true;

@@ -88,11 +88,19 @@ namespace ATV32DriveV1DeviceServices.Download
                                                                              new object[] { (UInt32)_CODParameterAddress, (byte)_DestinationAddress,
                                                                              (byte)_TotalObjectsSize, (byte)_NbObject, (byte)_PortId, ACTION_ID});
 
-                            byte[] twoBytePassword = (byte[])retValue[1];
+                            byte[] twoBytePassword = retValue != null && retValue.Length > 1 && (bool)retValue[0] ? retValue[1] as byte[] : null;
 
                             // Element 1 must be at least two bytes, most significant first. For
-                            // example, {0x12, 0x34} gives 0x1234 = 4660.
-                            passwordOnDevice = (ushort)ConvertToInt(twoBytePassword);
+                            // example, {0x12, 0x34} gives 0x1234 = 4660. A failed, null or short
+                            // read gives {false, 1}.
+                            if (twoBytePassword != null && twoBytePassword.Length > 1)
+                            {
+                                passwordOnDevice = (ushort)ConvertToInt(twoBytePassword);
+                            }
+                            else
+                            {
+                                retValue = new object[] { false, null };
+                            }
                         }
                         finally
                         {
