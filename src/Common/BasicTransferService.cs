@@ -7,19 +7,17 @@ using ParametersManager.Valorizations.Parameters;
 namespace ATV32DriveV1DeviceServices.Common
 {
     /// <summary>
-    /// Base of the basic transfer services: the transfer layer with the drive as d and deviceBrick,
+    /// Base of the basic transfer services: the transfer layer with the drive as deviceBrick too,
     /// and parameter writes on the thread pool.
     /// </summary>
     public abstract class BasicTransferService : TransferService
     {
-        protected DeviceBrick d;
         protected IDeviceBrick deviceBrick;
 
         protected BasicTransferService(string serviceId, IDeviceBrick serviceOwner)
             : base(serviceId, serviceOwner)
         {
-            d = h;
-            deviceBrick = h;
+            deviceBrick = systemDeviceBrick;
         }
 
         /// <summary>

@@ -36,7 +36,6 @@ namespace ATV32DriveV1DeviceServices.Common
         private const int MAX_ADDRESSES_PER_REQUEST = 16;
 
         protected DeviceBrick systemDeviceBrick;
-        protected DeviceBrick h;
         protected IModel deviceModel;
         protected IProtocolsManagerPort protocolsManager;
         protected IOCConnection iocConnection;
@@ -57,11 +56,10 @@ namespace ATV32DriveV1DeviceServices.Common
         protected TransferService(string serviceId, IDeviceBrick serviceOwner)
             : base(serviceId, serviceOwner)
         {
-            h = (DeviceBrick)serviceOwner;
-            systemDeviceBrick = h;
-            deviceModel = h.ParametersManager.GetModel("DeviceParameters");
-            protocolsManager = h.ProtocolsManager;
-            iocConnection = new IOCConnection(h, protocolsManager);
+            systemDeviceBrick = (DeviceBrick)serviceOwner;
+            deviceModel = systemDeviceBrick.ParametersManager.GetModel("DeviceParameters");
+            protocolsManager = systemDeviceBrick.ProtocolsManager;
+            iocConnection = new IOCConnection(systemDeviceBrick, protocolsManager);
             resources = ATV32DriveV1DeviceServices.Properties.Resources.ResourceManager;
         }
 

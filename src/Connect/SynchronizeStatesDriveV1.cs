@@ -168,7 +168,7 @@ namespace ATV32DriveV1DeviceServices.Connect
             statusAttributes = new Dictionary<string, IAttribute>(16);
             addParamsList = new List<IParameter>();
             attributeValuesToChange = new Dictionary<string, Object>();
-            ps3PmPort = this.h.ParametersManager as IATV32ParametersManagerPort;
+            ps3PmPort = this.systemDeviceBrick.ParametersManager as IATV32ParametersManagerPort;
 
             ramConfiguration = deviceModel.GetConfiguration(RAM_CONFIGURATION_NAME);
             DownloadStatusConfiguration = deviceModel.GetConfiguration(DOWNLOAD_CONFIGURATION_NAME);

@@ -64,8 +64,8 @@ namespace ATV32DriveV1DeviceServices.Download
         {
             // The compatibility checker is built once per service instance with this service id,
             // so ShowError reports against the same id.
-            this.checkForTransfertCompatibility = new CheckForTransfertCompability(this.d, 1, DOWNLOAD_DEVICE_SERVICE_ID);
-            this.protectionManager = new ATV32Protection.ATV32ProtectionManager(this.d);
+            this.checkForTransfertCompatibility = new CheckForTransfertCompability(this.systemDeviceBrick, 1, DOWNLOAD_DEVICE_SERVICE_ID);
+            this.protectionManager = new ATV32Protection.ATV32ProtectionManager(this.systemDeviceBrick);
             this.transferRights = new TransferRights();        
         }
 
@@ -239,7 +239,7 @@ namespace ATV32DriveV1DeviceServices.Download
                             msgConfSafety.buttonsList = MsgStyle.OKOnly;
                             List<string> labelListWarn2 = new List<string>();
                             labelListWarn2.Add(Properties.Resources.STORE_TO_DEVICE_NOT_ALLOWED_IN_SAFETY_MODE);
-                            this.d.FunctionManager.DisplayMessageDialogBox(msgConfSafety, labelListWarn2);
+                            this.systemDeviceBrick.FunctionManager.DisplayMessageDialogBox(msgConfSafety, labelListWarn2);
                             Disconnect();
                             iocConnection.Reset();
                             this.currentOperationLabelAttribute.ChangeFromString(this, string.Empty);
@@ -261,7 +261,7 @@ namespace ATV32DriveV1DeviceServices.Download
                         this.currentOperationLabelAttribute.ChangeFromString(this, Properties.Resources.DownloadingParameters);
                         result = this.TransfertDeviceConfiguration(arguments);
 
-                        ProtectionRelock(this.d);                       
+                        ProtectionRelock(this.systemDeviceBrick);                       
 
                     }
                     else if (dlr == (int)DLRValue.DLR2)
@@ -272,12 +272,12 @@ namespace ATV32DriveV1DeviceServices.Download
                         msgConf.buttonsList = MsgStyle.OKOnly;
                         List<string> labelList = new List<string>();
                         labelList.Add(Properties.Resources.STORE_TO_DEVICE_NOT_ALLOWED);
-                        this.d.FunctionManager.DisplayMessageDialogBox(msgConf, labelList);
+                        this.systemDeviceBrick.FunctionManager.DisplayMessageDialogBox(msgConf, labelList);
                         result[0] = false;
                     }
                     else if (dlr == (int)DLRValue.DLR1 || dlr == (int)DLRValue.DLR0)
                     {
-                        object[] isCorrect = this.ProtectionUnlock(this.d, 2);
+                        object[] isCorrect = this.ProtectionUnlock(this.systemDeviceBrick, 2);
                         if (isCorrect != null && isCorrect.Length > 2)
                         {
                             // A failed unlock leaves { false } as the result, so the caller sees a
@@ -290,7 +290,7 @@ namespace ATV32DriveV1DeviceServices.Download
                                     this.currentOperationLabelAttribute.ChangeFromString(this, Properties.Resources.DownloadingParameters);
                                     result = this.TransfertDeviceConfiguration(arguments);
 
-                                    ProtectionRelock(this.d);
+                                    ProtectionRelock(this.systemDeviceBrick);
                                 }
                                 else
                                 {
@@ -321,7 +321,7 @@ namespace ATV32DriveV1DeviceServices.Download
                         this.currentOperationLabelAttribute.ChangeFromString(this,Properties.Resources.DownloadingParameters);
                         result = this.TransfertDeviceConfiguration(arguments);
 
-                        ProtectionRelock(this.d);
+                        ProtectionRelock(this.systemDeviceBrick);
                     }
                     // Disconnect runs after every DLR branch, including the refused and failed
                     // ones.
@@ -406,7 +406,7 @@ namespace ATV32DriveV1DeviceServices.Download
             msgConfSafety.buttonsList = MsgStyle.NoYes;
             List<string> labelListWarn2 = new List<string>();
             labelListWarn2.Add(Properties.Resources.WARN_ON_STORE_TO_DEVICE);
-            return this.d.FunctionManager.DisplayMessageDialogBox(msgConfSafety, labelListWarn2);
+            return this.systemDeviceBrick.FunctionManager.DisplayMessageDialogBox(msgConfSafety, labelListWarn2);
         }
     }
 }

@@ -82,8 +82,8 @@ namespace ATV32DriveV1DeviceServices.Download
 
         public DownloadDriveV1(DD.SysDev.Architecture.IDeviceBrick serviceOwner) : base(DOWNLOAD_DEVICE_SERVICE_ID, ACTION_ID, serviceOwner) 
         {
-            checkForTransfertCompatibility = new CheckForTransfertCompability(h, 1, DOWNLOAD_DEVICE_SERVICE_ID);
-            protectionManager = new ATV32ProtectionManager(h);
+            checkForTransfertCompatibility = new CheckForTransfertCompability(systemDeviceBrick, 1, DOWNLOAD_DEVICE_SERVICE_ID);
+            protectionManager = new ATV32ProtectionManager(systemDeviceBrick);
             // This placeholder is replaced by the online read in LaunchDownload before DLR is
             // used.
             transferRights = new TransferRights();
@@ -226,7 +226,7 @@ namespace ATV32DriveV1DeviceServices.Download
                         List<string> safetyBody = new List<string>();
                         safetyBody.Add(Properties.Resources.STORE_TO_DEVICE_NOT_ALLOWED_IN_SAFETY_MODE);
 
-                        h.FunctionManager.DisplayMessageDialogBox(safetyMsgBoxConfiguration, safetyBody);
+                        systemDeviceBrick.FunctionManager.DisplayMessageDialogBox(safetyMsgBoxConfiguration, safetyBody);
 
                         Disconnect();
                         iocConnection.Reset();
@@ -283,7 +283,7 @@ namespace ATV32DriveV1DeviceServices.Download
                     {
                         currentOperationLabelAttribute.ChangeFromString(this, Properties.Resources.DownloadingParameters);
                         downloadOK = TransfertDeviceConfiguration(arguments);
-                        ProtectionRelock(h);
+                        ProtectionRelock(systemDeviceBrick);
                     }
                     else if (driveDLR == (int)DLRValue.DLR2)
                     {
@@ -297,7 +297,7 @@ namespace ATV32DriveV1DeviceServices.Download
                                                             Properties.Resources.STORE_TO_DEVICE_NOT_ALLOWED
                                                         };
 
-                        h.FunctionManager.DisplayMessageDialogBox(storeToDriveNotAllowedMessageBoxConfig, storeToDriveNotAllowedMessageBody);
+                        systemDeviceBrick.FunctionManager.DisplayMessageDialogBox(storeToDriveNotAllowedMessageBoxConfig, storeToDriveNotAllowedMessageBody);
                         downloadOK[0] = false;
                     }
                     else if (driveDLR == (int)DLRValue.DLR1 || driveDLR == (int)DLRValue.DLR0)
@@ -305,7 +305,7 @@ namespace ATV32DriveV1DeviceServices.Download
                         // ProtectionUnlock's result must have at least three elements, and element
                         // 0 is the unlock outcome. When element 2 is true, neither the store nor
                         // the password dialog runs.
-                        result = ProtectionUnlock(h, (int)ULRValue.ULR1);
+                        result = ProtectionUnlock(systemDeviceBrick, (int)ULRValue.ULR1);
 
                         if ((result != null) && (result.Length > 2))
                         {
@@ -319,7 +319,7 @@ namespace ATV32DriveV1DeviceServices.Download
                                     //Unlock OK
                                     currentOperationLabelAttribute.ChangeFromString(this, Properties.Resources.DownloadingParameters);
                                     downloadOK = TransfertDeviceConfiguration(arguments);
-                                    ProtectionRelock(h);
+                                    ProtectionRelock(systemDeviceBrick);
                                 }
                                 else
                                 {
@@ -349,7 +349,7 @@ namespace ATV32DriveV1DeviceServices.Download
                         currentOperationLabelAttribute.ChangeFromString(this, Properties.Resources.DownloadingParameters);
                         downloadOK = TransfertDeviceConfiguration(arguments);
 
-                        ProtectionRelock(h);
+                        ProtectionRelock(systemDeviceBrick);
                     }
                     // Every protection branch ends here. On paths that stored, ProtectionRelock
                     // has already run.
@@ -472,7 +472,7 @@ namespace ATV32DriveV1DeviceServices.Download
             List<string> storeToDeviceMessageBody = new List<string>();
             storeToDeviceMessageBody.Add(Properties.Resources.WARN_ON_STORE_TO_DEVICE);
 
-            return h.FunctionManager.DisplayMessageDialogBox(storeToDeviceMsgBoxConfiguration, storeToDeviceMessageBody);
+            return systemDeviceBrick.FunctionManager.DisplayMessageDialogBox(storeToDeviceMsgBoxConfiguration, storeToDeviceMessageBody);
         }
 
     }

@@ -29,9 +29,9 @@ namespace ATV32DriveV1DeviceServices.Upload
             iocConnection.Reset();
             if (Connect())
             {
-                ProtectionUnlock(d, (int)DownloadDriveV1.CurrentAction.Upload);
+                ProtectionUnlock(systemDeviceBrick, (int)DownloadDriveV1.CurrentAction.Upload);
                 result = TransfertDeviceConfiguration(arguments);
-                ProtectionRelock(d);
+                ProtectionRelock(systemDeviceBrick);
                 Disconnect();
             }
             iocConnection.Reset();

@@ -28,10 +28,10 @@ namespace ATV32DriveV1DeviceServices.Upload
             iocConnection.Reset();
             if (Connect())
             {
-                ProtectionUnlock(h, (int)DownloadDriveV1.CurrentAction.Upload);
+                ProtectionUnlock(systemDeviceBrick, (int)DownloadDriveV1.CurrentAction.Upload);
                 result = TransfertDeviceConfiguration(arguments);
                 result[0] = (bool)result[0] & UploadSafetyParameters();
-                ProtectionRelock(h);
+                ProtectionRelock(systemDeviceBrick);
                 Disconnect();
             }
             iocConnection.Reset();
