@@ -366,12 +366,12 @@ namespace ATV32DriveV1DeviceServices.Common
 
                     if (showThisTab)
                     {
-                        IGroup eTherNetParamsGrp = this.deviceModel.GetGroup("EtherNetParametersGroup");
-                        if (eTherNetParamsGrp != null)
+                        IGroup etherNetParamsGrp = this.deviceModel.GetGroup("EtherNetParametersGroup");
+                        if (etherNetParamsGrp != null)
                         {
-                            IList<IParameter> eTherNetParams = eTherNetParamsGrp.GetParameters();
+                            IList<IParameter> etherNetParams = etherNetParamsGrp.GetParameters();
                             AutoResetEvent writeEvent = new AutoResetEvent(false);
-                            ThreadPool.QueueUserWorkItem(WriteParameters, new object[] { eTherNetParams, writeEvent });
+                            ThreadPool.QueueUserWorkItem(WriteParameters, new object[] { etherNetParams, writeEvent });
                             writeEvent.WaitOne();
                         }
                     }

@@ -1080,14 +1080,14 @@ namespace ATV32DriveV1DeviceServices.Common
                                GetParameters();
 
                     // upload the Profinet monitoring parameters
-                    object[] result1 = ReadNonConsecutiveParameters(profinetMonitoringParameters,actId);
+                    object[] profinetResult = ReadNonConsecutiveParameters(profinetMonitoringParameters,actId);
 
                     // check results
-                    if (result1 != null)
+                    if (profinetResult != null)
                     {
                         // A failed Profinet read fails the upload; a success keeps the status
                         // gathered so far.
-                        fileUploadStat &= (bool)result1[0];
+                        fileUploadStat &= (bool)profinetResult[0];
                     }
                 }
                 // notify progress

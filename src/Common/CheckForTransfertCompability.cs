@@ -248,15 +248,15 @@ namespace ATV32DriveV1DeviceServices.Common
         {
             byte answer = (byte)AnswerCodeEnum.CONF_ERROR;
             ushort[] CompatibilitySettings = null; //null if an error occurs
-            Stopwatch rwt = new Stopwatch();
+            Stopwatch requestTime = new Stopwatch();
             // If the lock cannot be taken, no request is sent and the answer stays CONF_ERROR.
             if (protocolsManager.LockProtocol())
             {
                 try
                 {
-                    rwt.Start();
+                    requestTime.Start();
                     object[] result = protocolsManager.ExecuteCommunicationService("CheckDeviceCompatibility", new object[] { this.deviceAddress, (byte)0x00, CHECK_ACTION, compatibilityDatas });
-                    rwt.Stop();
+                    requestTime.Stop();
                     // Assumes the service returned a non-null array with a bool first, and a
                     // nested object[] whose second element is the byte array; otherwise this
                     // throws, after the lock is released in finally.
@@ -401,7 +401,7 @@ namespace ATV32DriveV1DeviceServices.Common
         /// <summary>
         /// Display the error of a failed read of the drive's protection (its transfer rights).
         /// </summary>
-        public void ShowError2()
+        public void ShowProtectionReadError()
         {
             functionManager.DisplayComplexDialogBoxNoBorder("ErrorMessageDisplayPanel", new object[] { "Error1003" });
         }

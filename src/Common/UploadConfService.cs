@@ -941,9 +941,9 @@ namespace ATV32DriveV1DeviceServices.Common
             IModel exParamManagerModel = extrDataParametersManager.GetModel("ExtraDataPM");
             IConfiguration fastScopeCfg = exParamManagerModel.GetConfiguration("FastScope");
             IList<IParameter> fastChannelsParametersList = fastScopeCfg.GetSubConfiguration("FastChannels").GetParameters();
-            IList<IParameter> fastChannelsParametersList1 = fastChannelsGroup.GetParameters();
-            IList<IParameter> fastTriggersParametersList1 = fastTriggersGroup.GetParameters();
-            IList<IParameter> fastCapturedDataParametersList1 = fastCapturedDatasGroup.GetParameters();
+            IList<IParameter> fastChannelsGroupParameters = fastChannelsGroup.GetParameters();
+            IList<IParameter> fastTriggersGroupParameters = fastTriggersGroup.GetParameters();
+            IList<IParameter> fastCapturedDataGroupParameters = fastCapturedDatasGroup.GetParameters();
             IAttribute scsrAttribute = fastScopeCfg.GetParameter("Sampling").GetAttribute("SelectedRate");
 
             IAttribute scsrValueAttribute = (IAttribute)ftbaParameter.GetAttribute(VALUE_ATTRIBUTE);
@@ -982,7 +982,7 @@ namespace ATV32DriveV1DeviceServices.Common
                 else
                 {
                     bool found = false;
-                    foreach (IParameter prm in fastChannelsParametersList1)
+                    foreach (IParameter prm in fastChannelsGroupParameters)
                     {
                         if (prm.Id == fileChannelLogicAdr)
                         {
@@ -992,10 +992,10 @@ namespace ATV32DriveV1DeviceServices.Common
                         else if (prm.Id.Contains(":"))
                         {
                             int pos = prm.Id.LastIndexOf(':');
-                            String str2 = prm.Id.Substring(0, pos);
-                            if (str2 == fileChannelLogicAdr)
+                            String idWithoutIndex = prm.Id.Substring(0, pos);
+                            if (idWithoutIndex == fileChannelLogicAdr)
                             {
-                                fileChannelLogicAdr = str2 + ":0" + (i - 1);
+                                fileChannelLogicAdr = idWithoutIndex + ":0" + (i - 1);
                                 found = true;
                                 break;
                             }
@@ -1223,7 +1223,7 @@ namespace ATV32DriveV1DeviceServices.Common
             else
             {
                 bool found = false;
-                foreach (IParameter prm in fastTriggersParametersList1)
+                foreach (IParameter prm in fastTriggersGroupParameters)
                 {
                     if (prm.Id == fileChannelLogicAdr)
                     {
@@ -1325,7 +1325,7 @@ namespace ATV32DriveV1DeviceServices.Common
                 logicalAdress = scopeParamAndLoicalAddressDic[paramName];
                 fileChannelLogicAdr = logicalAddressAndParamDic[logicalAdress];
                 bool found = false;
-                foreach (IParameter prm in fastCapturedDataParametersList1)
+                foreach (IParameter prm in fastCapturedDataGroupParameters)
                 {
                     if (prm.Id == fileChannelLogicAdr)
                     {

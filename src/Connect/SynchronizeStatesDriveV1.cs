@@ -1329,7 +1329,7 @@ namespace ATV32DriveV1DeviceServices.Connect
         /// </summary>
         private bool IsLIActive(String parameter, Boolean lowBit)
         {
-            String valationOfBit = "";
+            String bitValue = "";
             ParameterEnums.PSLIN_PARAMETER_VALUES parameterValue = ParameterEnums.PSLIN_PARAMETER_VALUES.NO;
             if (currentParamValues.ContainsKey(IL1R_PARAMETER_NAME))
             {
@@ -1357,36 +1357,36 @@ namespace ATV32DriveV1DeviceServices.Connect
                 switch (parameterValue)
                 {
                     case ParameterEnums.PSLIN_PARAMETER_VALUES.LI1:
-                        valationOfBit = il1rValue.Substring(il1rValue.Length - 1, 1);
+                        bitValue = il1rValue.Substring(il1rValue.Length - 1, 1);
                         break;
                     case ParameterEnums.PSLIN_PARAMETER_VALUES.LI2:
-                        valationOfBit = il1rValue.Substring(il1rValue.Length - 2, 1);
+                        bitValue = il1rValue.Substring(il1rValue.Length - 2, 1);
                         break;
                     case ParameterEnums.PSLIN_PARAMETER_VALUES.LI3:
-                        valationOfBit = il1rValue.Substring(il1rValue.Length - 3, 1);
+                        bitValue = il1rValue.Substring(il1rValue.Length - 3, 1);
                         break;
                     case ParameterEnums.PSLIN_PARAMETER_VALUES.LI4:
-                        valationOfBit = il1rValue.Substring(il1rValue.Length - 4, 1);
+                        bitValue = il1rValue.Substring(il1rValue.Length - 4, 1);
                         break;
                     case ParameterEnums.PSLIN_PARAMETER_VALUES.LI5:
-                        valationOfBit = il1rValue.Substring(il1rValue.Length - 5, 1);
+                        bitValue = il1rValue.Substring(il1rValue.Length - 5, 1);
                         break;
                     case ParameterEnums.PSLIN_PARAMETER_VALUES.LI6:
-                        valationOfBit = il1rValue.Substring(il1rValue.Length - 6, 1);
+                        bitValue = il1rValue.Substring(il1rValue.Length - 6, 1);
                         break;
                     default:
                         return true;
                 }
                 if (lowBit)
                 {
-                    if (valationOfBit == "0")
+                    if (bitValue == "0")
                     {
                         return true;
                     }
                     else
                         return false;
                 }
-                else if (valationOfBit == "0")
+                else if (bitValue == "0")
                     return false;
                 else
                     return true;

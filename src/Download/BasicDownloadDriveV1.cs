@@ -150,38 +150,38 @@ namespace ATV32DriveV1DeviceServices.Download
 
             // Every parameter except SMSS and GDLS is dereferenced without a null check, so the
             // RAM configuration must define all of them.
-            IConfiguration rAMConfiguration = this.deviceModel.GetConfiguration(RAM_CONFIGURATION_NAME);
+            IConfiguration ramConfiguration = this.deviceModel.GetConfiguration(RAM_CONFIGURATION_NAME);
 
-            IParameter STOSParameter = rAMConfiguration.GetParameter(STOS_PARAMETER_NAME);
+            IParameter STOSParameter = ramConfiguration.GetParameter(STOS_PARAMETER_NAME);
             this.stosValueAttrib = STOSParameter.GetAttribute(VALUE_ATTRIBUTE_NAME);
 
-            IParameter SLSSParameter = rAMConfiguration.GetParameter(SLSS_PARAMETER_NAME);
+            IParameter SLSSParameter = ramConfiguration.GetParameter(SLSS_PARAMETER_NAME);
             this.slssValueAttrib = SLSSParameter.GetAttribute(VALUE_ATTRIBUTE_NAME);
 
-            IParameter SS1SParameter = rAMConfiguration.GetParameter(SS1S_PARAMETER_NAME);
+            IParameter SS1SParameter = ramConfiguration.GetParameter(SS1S_PARAMETER_NAME);
             this.ss1sValueAttrib = SS1SParameter.GetAttribute(VALUE_ATTRIBUTE_NAME);
 
-            IParameter SFTYParameter = rAMConfiguration.GetParameter(SFTY_PARAMETER_NAME);
+            IParameter SFTYParameter = ramConfiguration.GetParameter(SFTY_PARAMETER_NAME);
             this.sftyValueAttrib = SFTYParameter.GetAttribute(VALUE_ATTRIBUTE_NAME);
 
-            IParameter SFFEParameter = rAMConfiguration.GetParameter(SFFE_PARAMETER_NAME);
+            IParameter SFFEParameter = ramConfiguration.GetParameter(SFFE_PARAMETER_NAME);
             this.sffeValueAttrib = SFFEParameter.GetAttribute(VALUE_ATTRIBUTE_NAME);
 
-            IParameter ULRParameter = rAMConfiguration.GetParameter(ULR_PARAMETER_NAME);
+            IParameter ULRParameter = ramConfiguration.GetParameter(ULR_PARAMETER_NAME);
             this.ulrValueAttrib = ULRParameter.GetAttribute(VALUE_ATTRIBUTE_NAME);
 
-            IParameter DLRParameter = rAMConfiguration.GetParameter(DLR_PARAMETER_NAME);
+            IParameter DLRParameter = ramConfiguration.GetParameter(DLR_PARAMETER_NAME);
             this.dlrValueAttrib = DLRParameter.GetAttribute(VALUE_ATTRIBUTE_NAME);
 
             // SMSS and GDLS are optional in the model. Each attribute is kept only when its
             // parameter exists.
-            IParameter SMSSParameter = rAMConfiguration.GetParameter(SMSS_PARAMETER_NAME);
+            IParameter SMSSParameter = ramConfiguration.GetParameter(SMSS_PARAMETER_NAME);
             if (SMSSParameter != null)
             {
                 this.smssValueAttrib = SMSSParameter.GetAttribute(VALUE_ATTRIBUTE_NAME);
             }
 
-            IParameter GDLSParameter = rAMConfiguration.GetParameter(GDLS_PARAMETER_NAME);
+            IParameter GDLSParameter = ramConfiguration.GetParameter(GDLS_PARAMETER_NAME);
             if (GDLSParameter != null)
             {
                 this.gdlsValueAttrib = GDLSParameter.GetAttribute(VALUE_ATTRIBUTE_NAME);
@@ -237,9 +237,9 @@ namespace ATV32DriveV1DeviceServices.Download
                             msgConfSafety.title = Properties.Resources.TITLE_DOWNLOAD;
                             msgConfSafety.iconType = MsgIco.Warning;
                             msgConfSafety.buttonsList = MsgStyle.OKOnly;
-                            List<string> labelListWarn2 = new List<string>();
-                            labelListWarn2.Add(Properties.Resources.STORE_TO_DEVICE_NOT_ALLOWED_IN_SAFETY_MODE);
-                            this.systemDeviceBrick.FunctionManager.DisplayMessageDialogBox(msgConfSafety, labelListWarn2);
+                            List<string> labelListWarn = new List<string>();
+                            labelListWarn.Add(Properties.Resources.STORE_TO_DEVICE_NOT_ALLOWED_IN_SAFETY_MODE);
+                            this.systemDeviceBrick.FunctionManager.DisplayMessageDialogBox(msgConfSafety, labelListWarn);
                             Disconnect();
                             iocConnection.Reset();
                             this.currentOperationLabelAttribute.ChangeFromString(this, string.Empty);
@@ -404,9 +404,9 @@ namespace ATV32DriveV1DeviceServices.Download
             msgConfSafety.title = Properties.Resources.TITLE_DOWNLOAD;
             msgConfSafety.iconType = MsgIco.Warning;            
             msgConfSafety.buttonsList = MsgStyle.NoYes;
-            List<string> labelListWarn2 = new List<string>();
-            labelListWarn2.Add(Properties.Resources.WARN_ON_STORE_TO_DEVICE);
-            return this.systemDeviceBrick.FunctionManager.DisplayMessageDialogBox(msgConfSafety, labelListWarn2);
+            List<string> labelListWarn = new List<string>();
+            labelListWarn.Add(Properties.Resources.WARN_ON_STORE_TO_DEVICE);
+            return this.systemDeviceBrick.FunctionManager.DisplayMessageDialogBox(msgConfSafety, labelListWarn);
         }
     }
 }

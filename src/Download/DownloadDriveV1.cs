@@ -255,8 +255,8 @@ namespace ATV32DriveV1DeviceServices.Download
                         return downloadOK;
                     }
 
-                    // If reading the transfer rights throws, the store is aborted with ShowError2
-                    // and the usual cleanup.
+                    // If reading the transfer rights throws, the store is aborted with
+                    // ShowProtectionReadError and the usual cleanup.
                     try
                     {
                         transferRights = protectionManager.ReadTransferRightsOnline();
@@ -264,7 +264,7 @@ namespace ATV32DriveV1DeviceServices.Download
                     catch (Exception)
                     {
                         Disconnect();
-                        checkForTransfertCompatibility.ShowError2();
+                        checkForTransfertCompatibility.ShowProtectionReadError();
                         iocConnection.Reset();
                         currentOperationLabelAttribute.ChangeFromString(this, string.Empty);
                         warningLabelAttribute.ChangeFromString(this, string.Empty);
