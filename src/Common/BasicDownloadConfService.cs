@@ -258,7 +258,7 @@ namespace ATV32DriveV1DeviceServices.Common
 
             // The current drive setting is captured before any file is written, so it can be
             // written back to the drive once the downloads are done.
-            short oldscsValue = (short)((IAttribute)this.cnfsParam.GetAttribute("Value")).AsObject();
+            short oldscsValue = (short)this.cnfsParam.GetAttribute("Value").AsObject();
             uint totalLength = (uint)fileIds.Count;
 
             this.NotifyProgress(progressMessage, 100, 0);
@@ -384,7 +384,7 @@ namespace ATV32DriveV1DeviceServices.Common
                         this.scsParam = ramModel.GetParameter("SCS");
                         if (null != this.scsParam)
                         {
-                            ((IAttribute)this.scsParam.GetAttribute("Value")).ChangeFrom(this, oldscsValue);
+                            this.scsParam.GetAttribute("Value").ChangeFrom(this, oldscsValue);
                             this.WriteParameter(this.scsParam);
                         }
                     }
@@ -453,7 +453,7 @@ namespace ATV32DriveV1DeviceServices.Common
             object[] result = new object[] { true };
             if (device.SynchronousServiceExists("ATV32ProtectionUnlock"))
             {
-                result = (object[])device.ExecuteSynchronousDeviceService("ATV32ProtectionUnlock", new object[] { currentAction });
+                result = device.ExecuteSynchronousDeviceService("ATV32ProtectionUnlock", new object[] { currentAction });
             }
 
             // Unlike relock, unlock is applied only to direct sub-devices, not recursively.
@@ -461,7 +461,7 @@ namespace ATV32DriveV1DeviceServices.Common
             {
                 if (subDevice.SynchronousServiceExists("ATV32ProtectionUnlock"))
                 {
-                    object[] subDeviceResult = (object[])subDevice.ExecuteSynchronousDeviceService("ATV32ProtectionUnlock", new object[] { currentAction });
+                    object[] subDeviceResult = subDevice.ExecuteSynchronousDeviceService("ATV32ProtectionUnlock", new object[] { currentAction });
                     result = (bool)result[0] ? subDeviceResult : result;
                 }
             }

@@ -1026,7 +1026,7 @@ namespace ATV32DriveV1DeviceServices.Common
                     byte[] cfData = UploadFile(1, id,actId);
                     if (cfData != null)
                     {
-                        NotifyProgress(notifyMessage,(totalfilecounts * 10), (uint)(filecounter * 5));
+                        NotifyProgress(notifyMessage,(totalfilecounts * 10), filecounter * 5);
                         string strFileID = id.ToString();
                         // A file ID known under V1 takes V1. Only otherwise is V2 tried.
                         if (deviceModel.FileExists(strFileID, firmwareVersion1))
@@ -1167,7 +1167,7 @@ namespace ATV32DriveV1DeviceServices.Common
 
             if (device.SynchronousServiceExists("ATV32ProtectionUnlock"))
             {
-                retValue = (object[])device.ExecuteSynchronousDeviceService("ATV32ProtectionUnlock",
+                retValue = device.ExecuteSynchronousDeviceService("ATV32ProtectionUnlock",
                                                                             currentAction);
             }
 
@@ -1177,7 +1177,7 @@ namespace ATV32DriveV1DeviceServices.Common
             {
                 if (subDevice.SynchronousServiceExists("ATV32ProtectionUnlock"))
                 {
-                    object[] subDeviceResult = (object[])subDevice.ExecuteSynchronousDeviceService("ATV32ProtectionUnlock",
+                    object[] subDeviceResult = subDevice.ExecuteSynchronousDeviceService("ATV32ProtectionUnlock",
                                                                                    currentAction);
                     retValue = (bool)retValue[0] ? subDeviceResult : retValue;
                 }

@@ -350,7 +350,7 @@ namespace ATV32DriveV1DeviceServices.Common
                 } 
                 else if(path.Contains("PN2"))
                 {
-                    value = new byte[] { (byte)0x00, (byte)'2' };
+                    value = new byte[] { 0x00, (byte)'2' };
                 }
                 else
                 {

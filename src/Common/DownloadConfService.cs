@@ -435,7 +435,7 @@ namespace ATV32DriveV1DeviceServices.Common
 
             // CNFS holds the active configuration number, used to leave that configuration's file
             // out of the list.
-            Int16 cnf = (Int16)((IAttribute)this.cnfsParam.GetAttribute("Value")).AsObject();
+            Int16 cnf = (Int16)this.cnfsParam.GetAttribute("Value").AsObject();
 
             IList<FileId> filesToDownload = this.GetFilesListToDownload(cnf, fileIds);
 
@@ -615,7 +615,7 @@ namespace ATV32DriveV1DeviceServices.Common
             object[] ret = new object[] { true };
             if (device.SynchronousServiceExists("ATV32ProtectionUnlock"))
             {
-                ret = (object[])device.ExecuteSynchronousDeviceService("ATV32ProtectionUnlock", currentAction);
+                ret = device.ExecuteSynchronousDeviceService("ATV32ProtectionUnlock", currentAction);
             }
 
             // Every sub-device runs the unlock, but once one has failed, that failure is the
@@ -624,7 +624,7 @@ namespace ATV32DriveV1DeviceServices.Common
             {
                 if (subDevice.SynchronousServiceExists("ATV32ProtectionUnlock"))
                 {
-                    object[] subDeviceResult = (object[])subDevice.ExecuteSynchronousDeviceService("ATV32ProtectionUnlock", currentAction);
+                    object[] subDeviceResult = subDevice.ExecuteSynchronousDeviceService("ATV32ProtectionUnlock", currentAction);
                     ret = (bool)ret[0] ? subDeviceResult : ret;
                 }
             }

@@ -299,7 +299,7 @@ namespace ATV32DriveV1DeviceServices.Common
                         //#72120
                         if (compatibilityMode == UploadConfService._DEVICE_INCONST_CMPT_MODE)
                         {
-                            if ((object)this.pmBrick is ATV32ParametersManagerBrick)
+                            if (this.pmBrick is ATV32ParametersManagerBrick)
                             {
                                 ATV32ParametersManagerBrick atv32ParametersManagerBrick = (ATV32ParametersManagerBrick)this.pmBrick;
 
@@ -666,7 +666,7 @@ namespace ATV32DriveV1DeviceServices.Common
                     IParameter parameter = configuration.GetParameter("AP11");
                     if (parameter != null)
                     {
-                        IAttribute attibute = (IAttribute)parameter.GetAttribute(VALUE);
+                        IAttribute attibute = parameter.GetAttribute(VALUE);
                         // The value is written into the RAM configuration, which overrides
                         // whatever the upload read for AP11.
                         attibute.ChangeFromString(this, "90");
@@ -695,7 +695,7 @@ namespace ATV32DriveV1DeviceServices.Common
                         IAttribute attibute = configuration.GetParameter(param.Id).GetAttribute(VALUE);
                         if (attibute != null)
                         {
-                            ((IAttribute)param.GetAttribute(VALUE)).ChangeFrom(this, attibute.AsObject());
+                            param.GetAttribute(VALUE).ChangeFrom(this, attibute.AsObject());
                         }
                     }
                 }
@@ -716,7 +716,7 @@ namespace ATV32DriveV1DeviceServices.Common
 
             NotifyProgress(strProgress, 100, 1);
 
-            IATV32ParametersManagerPort parameters = ((DD.SysDev.Architecture.DeviceBrick)serviceOwner).ParametersManager as IATV32ParametersManagerPort;
+            IATV32ParametersManagerPort parameters = systemDeviceBrick.ParametersManager as IATV32ParametersManagerPort;
 
             parameters.DisableConsistency();
 
@@ -726,7 +726,7 @@ namespace ATV32DriveV1DeviceServices.Common
             // after them would use a stale id.
             parameters.DisableConfigurationUpdate(true);
 
-            short activeConfId = (short)(((IAttribute)(cnfsParam.GetAttribute(VALUE))).AsObject());
+            short activeConfId = (short)cnfsParam.GetAttribute(VALUE).AsObject();
             const short fileNameIsInDevice = (short)CONFID.NONE;
 
             IList <FileId> fileListToUpload = this.GetFilesListToUpload(activeConfId, fileIds);
@@ -946,7 +946,7 @@ namespace ATV32DriveV1DeviceServices.Common
             IList<IParameter> fastCapturedDataGroupParameters = fastCapturedDatasGroup.GetParameters();
             IAttribute scsrAttribute = fastScopeCfg.GetParameter("Sampling").GetAttribute("SelectedRate");
 
-            IAttribute scsrValueAttribute = (IAttribute)ftbaParameter.GetAttribute(VALUE_ATTRIBUTE);
+            IAttribute scsrValueAttribute = ftbaParameter.GetAttribute(VALUE_ATTRIBUTE);
             if (scsrValueAttribute != null)
             {
                 Int16 scsrValue = Int16.Parse(scsrValueAttribute.AsObject().ToString());
@@ -1139,7 +1139,7 @@ namespace ATV32DriveV1DeviceServices.Common
             {
                 // FCMD 0, 1 and any unknown value all give Single, and only 2 gives Auto.
                 // StartStop is never produced from the drive.
-                Int16 fmcdValue = Int16.Parse(((IAttribute)fcmdParameter.GetAttribute(VALUE_ATTRIBUTE)).AsObject().ToString());
+                Int16 fmcdValue = Int16.Parse(fcmdParameter.GetAttribute(VALUE_ATTRIBUTE).AsObject().ToString());
                 //STOP
                 if (fmcdValue == 0)
                 {
@@ -1174,11 +1174,11 @@ namespace ATV32DriveV1DeviceServices.Common
                 fastStandardTriggersCfg = exParamManagerModel.GetConfiguration("FastStandardTriggers");
 
                 IConfiguration fastStandardTriggerCfg = fastStandardTriggersCfg.GetSubConfiguration("FastStandardTrigger1");
-                IAttribute standardTriggerModeAttr = (IAttribute)fastStandardTriggersCfg.GetAttribute("SelectedMode");
+                IAttribute standardTriggerModeAttr = fastStandardTriggersCfg.GetAttribute("SelectedMode");
 
 
                 standardTriggerModeAttr.ChangeFrom(this, triggerMode.ToString());
-                IAttribute standardDeltaXAttribute = (IAttribute)fastStandardTriggerCfg.GetAttribute("SelectedDelay");
+                IAttribute standardDeltaXAttribute = fastStandardTriggerCfg.GetAttribute("SelectedDelay");
                 standardDeltaXAttribute.ChangeFrom(this, deltaX);
                 conditionParameter = fastStandardTriggerCfg.GetParameter("Condition1");
                 filterListAttribute = fastStandardTriggerCfg.GetAttribute("SelectedFilter");
@@ -1189,7 +1189,7 @@ namespace ATV32DriveV1DeviceServices.Common
                 selectedDisplayAttribute.ChangeFrom(this, SelectedDisplayType.Expert);
                 IConfiguration fastExpertTriggersCfg = exParamManagerModel.GetConfiguration("FastExpertTriggers");
                 IConfiguration fastExpertTriggerCfg = fastExpertTriggersCfg.GetSubConfiguration("FastExpertTrigger1");
-                IAttribute expertTriggerModeAttr = (IAttribute)fastExpertTriggersCfg.GetAttribute("SelectedMode");
+                IAttribute expertTriggerModeAttr = fastExpertTriggersCfg.GetAttribute("SelectedMode");
 
                 expertTriggerModeAttr.ChangeFrom(this, triggerMode.ToString());
                 IAttribute standardDeltaXAttribute = fastExpertTriggerCfg.GetAttribute("SelectedDelay");
@@ -1276,10 +1276,10 @@ namespace ATV32DriveV1DeviceServices.Common
                 uint deviceParamNbOfdecimals = this.GetParameterNumberOfDecimal(captureVar);
                 fv1Value = fvl1;
                 fv2Value = fvl2;
-                IExtendedAttribute unitLabelAttr = captureVar.GetAttribute("UnitLabel");
+                IAttribute unitLabelAttr = captureVar.GetAttribute("UnitLabel");
                 if (unitLabelAttr != null)
                 {
-                    unitLabel = ((IAttribute)unitLabelAttr).AsDisplayedValue();
+                    unitLabel = unitLabelAttr.AsDisplayedValue();
                 }
             }
             // Window conditions use FVL1 and FVL2 as thresholds. AND uses pair 1 (FVL1, FMS1) and
@@ -1354,11 +1354,11 @@ namespace ATV32DriveV1DeviceServices.Common
                         {
                             deviceParamValue = TransformRawValueToDisplayedValue(captureVar, deviceParamNbOfdecimals, rawValue);
                         }
-                        IExtendedAttribute unitLabelAttr = captureVar.GetAttribute("UnitLabel");
+                        IAttribute unitLabelAttr = captureVar.GetAttribute("UnitLabel");
                         unitLabel = String.Empty;
                         if (unitLabelAttr != null)
                         {
-                            unitLabel = ((IAttribute)unitLabelAttr).AsDisplayedValue();
+                            unitLabel = unitLabelAttr.AsDisplayedValue();
                         }
                         string value1 = deviceParamValue + " " + unitLabel;
 
@@ -1403,8 +1403,8 @@ namespace ATV32DriveV1DeviceServices.Common
         private double TransformRawValueToDisplayedValue(IParameter param, uint nbOfDecimal, int rawValue)
         {
             int deviceParamValue = 0;
-            IExtendedAttribute attribute = param.GetAttribute(VALUE_ATTRIBUTE);
-            var dataTypeId = ((IAttribute)attribute).DataType;
+            IAttribute attribute = param.GetAttribute(VALUE_ATTRIBUTE);
+            var dataTypeId = attribute.DataType;
 
             // For Int16-based attributes the value is treated as signed 16-bit. Then it is divided
             // by 10^decimals: raw -250 with 1 decimal gives -25.0, and with 0 decimals it stays
@@ -1491,12 +1491,12 @@ namespace ATV32DriveV1DeviceServices.Common
             this.logicalAddressAndParamDic = new System.Collections.Generic.Dictionary<ushort, string>();
             this.scopeParamAndLoicalAddressDic = new System.Collections.Generic.Dictionary<string, ushort>();
 
-            modbusAddress = UInt16.Parse(((IAttribute)fc1lParameter.GetAttribute(VALUE)).AsString());
+            modbusAddress = UInt16.Parse(fc1lParameter.GetAttribute(VALUE).AsString());
             // The first Add needs no ContainsKey because the dictionary is still empty.
             this.logicalAddressAndParamDic.Add(modbusAddress, "");
             this.scopeParamAndLoicalAddressDic.Add("FC1L", modbusAddress);
 
-            modbusAddress = UInt16.Parse(((IAttribute)fc2lParameter.GetAttribute(VALUE)).AsString());
+            modbusAddress = UInt16.Parse(fc2lParameter.GetAttribute(VALUE).AsString());
             this.scopeParamAndLoicalAddressDic.Add("FC2L", modbusAddress);
             // Several scope slots may watch the same parameter. Example: FC1L and FC2L both hold
             // 3000, so both names map to 3000, but 3000 appears once in logicalAddressAndParamDic.
@@ -1506,69 +1506,69 @@ namespace ATV32DriveV1DeviceServices.Common
                 this.logicalAddressAndParamDic.Add(modbusAddress, "");
             }
 
-            modbusAddress = UInt16.Parse(((IAttribute)fc3lParameter.GetAttribute(VALUE)).AsString());
+            modbusAddress = UInt16.Parse(fc3lParameter.GetAttribute(VALUE).AsString());
             this.scopeParamAndLoicalAddressDic.Add("FC3L", modbusAddress);
             if (!this.logicalAddressAndParamDic.ContainsKey(modbusAddress))
             {
                 this.logicalAddressAndParamDic.Add(modbusAddress, "");
             }
 
-            modbusAddress = UInt16.Parse(((IAttribute)fc4lParameter.GetAttribute(VALUE)).AsString());
+            modbusAddress = UInt16.Parse(fc4lParameter.GetAttribute(VALUE).AsString());
             this.scopeParamAndLoicalAddressDic.Add("FC4L", modbusAddress);
             if (!this.logicalAddressAndParamDic.ContainsKey(modbusAddress))
             {
                 this.logicalAddressAndParamDic.Add(modbusAddress, "");
             }
 
-            modbusAddress = UInt16.Parse(((IAttribute)sc1lParameter.GetAttribute(VALUE)).AsString());
+            modbusAddress = UInt16.Parse(sc1lParameter.GetAttribute(VALUE).AsString());
             this.scopeParamAndLoicalAddressDic.Add("SC1L", modbusAddress);
             if (!this.logicalAddressAndParamDic.ContainsKey(modbusAddress))
             {
                 this.logicalAddressAndParamDic.Add(modbusAddress, "");
             }
 
-            modbusAddress = UInt16.Parse(((IAttribute)sc2lParameter.GetAttribute(VALUE)).AsString());
+            modbusAddress = UInt16.Parse(sc2lParameter.GetAttribute(VALUE).AsString());
             this.scopeParamAndLoicalAddressDic.Add("SC2L", modbusAddress);
             if (!this.logicalAddressAndParamDic.ContainsKey(modbusAddress)) {
                 this.logicalAddressAndParamDic.Add(modbusAddress, "");
             }
 
-            modbusAddress = UInt16.Parse(((IAttribute)sc3lParameter.GetAttribute(VALUE)).AsString());
+            modbusAddress = UInt16.Parse(sc3lParameter.GetAttribute(VALUE).AsString());
             this.scopeParamAndLoicalAddressDic.Add("SC3L", modbusAddress);
             if (!this.logicalAddressAndParamDic.ContainsKey(modbusAddress)) {
                 this.logicalAddressAndParamDic.Add(modbusAddress, "");
             }
 
-            modbusAddress = UInt16.Parse(((IAttribute)sc4lParameter.GetAttribute(VALUE)).AsString());
+            modbusAddress = UInt16.Parse(sc4lParameter.GetAttribute(VALUE).AsString());
             this.scopeParamAndLoicalAddressDic.Add("SC4L", modbusAddress);
             if (!this.logicalAddressAndParamDic.ContainsKey(modbusAddress)) {
                 this.logicalAddressAndParamDic.Add(modbusAddress, "");
             }
 
-               modbusAddress = UInt16.Parse(((IAttribute)fctlParameter.GetAttribute(VALUE)).AsString());
+               modbusAddress = UInt16.Parse(fctlParameter.GetAttribute(VALUE).AsString());
             this.scopeParamAndLoicalAddressDic.Add("FCTL", modbusAddress);
             if (!this.logicalAddressAndParamDic.ContainsKey(modbusAddress)) {
                 this.logicalAddressAndParamDic.Add(modbusAddress, "");
             }
 
-            modbusAddress = UInt16.Parse(((IAttribute)sctlParameter.GetAttribute(VALUE)).AsString());
+            modbusAddress = UInt16.Parse(sctlParameter.GetAttribute(VALUE).AsString());
             this.scopeParamAndLoicalAddressDic.Add("SCTL", modbusAddress);
             if (!this.logicalAddressAndParamDic.ContainsKey(modbusAddress)) {
                 this.logicalAddressAndParamDic.Add(modbusAddress, "");
             }
-            modbusAddress = UInt16.Parse(((IAttribute)fv1lParameter.GetAttribute(VALUE)).AsString());
+            modbusAddress = UInt16.Parse(fv1lParameter.GetAttribute(VALUE).AsString());
             this.scopeParamAndLoicalAddressDic.Add("FV1L", modbusAddress);
             if (!this.logicalAddressAndParamDic.ContainsKey(modbusAddress)) {
                 this.logicalAddressAndParamDic.Add(modbusAddress, "");
             }
 
-            modbusAddress = UInt16.Parse(((IAttribute)fv2lParameter.GetAttribute(VALUE)).AsString());
+            modbusAddress = UInt16.Parse(fv2lParameter.GetAttribute(VALUE).AsString());
             this.scopeParamAndLoicalAddressDic.Add("FV2L", modbusAddress);
             if (!this.logicalAddressAndParamDic.ContainsKey(modbusAddress)) {
                 this.logicalAddressAndParamDic.Add(modbusAddress, "");
             }
 
-            modbusAddress = UInt16.Parse(((IAttribute)fv3lParameter.GetAttribute(VALUE)).AsString());
+            modbusAddress = UInt16.Parse(fv3lParameter.GetAttribute(VALUE).AsString());
             this.scopeParamAndLoicalAddressDic.Add("FV3L", modbusAddress);
             if (!this.logicalAddressAndParamDic.ContainsKey(modbusAddress))
             {
@@ -1633,7 +1633,7 @@ namespace ATV32DriveV1DeviceServices.Common
             // can refuse it.
             if (this.kernel.ServicesManager.SynchronousServiceRegistered("ATVLogicCanUploadService"))
             {
-                result = (bool)((object[])this.kernel.ServicesManager.ExecuteInternalService("ATVLogicCanUploadService", null))[0];
+                result = (bool)this.kernel.ServicesManager.ExecuteInternalService("ATVLogicCanUploadService", null)[0];
             }
             else
             {
@@ -1654,7 +1654,7 @@ namespace ATV32DriveV1DeviceServices.Common
             if (this.kernel.ServicesManager.SynchronousServiceRegistered("AtvLogicSetCurrentProgramService"))
             {
                 object[] args = new object[1] { file };
-                result = (bool)((object[])this.kernel.ServicesManager.ExecuteInternalService("AtvLogicSetCurrentProgramService",args))[0];
+                result = (bool)this.kernel.ServicesManager.ExecuteInternalService("AtvLogicSetCurrentProgramService",args)[0];
             }
             return result;
         }
@@ -1669,7 +1669,7 @@ namespace ATV32DriveV1DeviceServices.Common
 
             if (this.kernel.ServicesManager.SynchronousServiceRegistered("AtvLogicAfterUploadService"))
             {
-                result = (bool)((object[])this.kernel.ServicesManager.ExecuteInternalService("AtvLogicAfterUploadService", null))[0];
+                result = (bool)this.kernel.ServicesManager.ExecuteInternalService("AtvLogicAfterUploadService", null)[0];
             }
             else
             {
@@ -1683,14 +1683,14 @@ namespace ATV32DriveV1DeviceServices.Common
             bool result = false;
             if (this.kernel.ServicesManager.SynchronousServiceRegistered("AtvLogicCheckIfProgramExistsService"))
             {
-                result = (bool)((object[])this.kernel.ServicesManager.ExecuteInternalService("AtvLogicCheckIfProgramExistsService", new object[0]))[0];
+                result = (bool)this.kernel.ServicesManager.ExecuteInternalService("AtvLogicCheckIfProgramExistsService", new object[0])[0];
                 // If a program exists but "AtvLogicRemoveAll" is not registered, result stays true
                 // and nothing is removed.
                 if (result)
                 {
                     if (this.kernel.ServicesManager.SynchronousServiceRegistered("AtvLogicRemoveAll"))
                     {
-                        result = (bool)((object[])this.kernel.ServicesManager.ExecuteInternalService("AtvLogicRemoveAll", new object[0]))[0];
+                        result = (bool)this.kernel.ServicesManager.ExecuteInternalService("AtvLogicRemoveAll", new object[0])[0];
                     }
                 }
                 else
@@ -1805,7 +1805,7 @@ namespace ATV32DriveV1DeviceServices.Common
             {
                 foreach (IParameter parameter in this.deviceModel.GetConfiguration("HMI_CONF").GetParameters())
                 {
-                    ((IAttribute)parameter.GetAttribute("Hidden")).ChangeFrom(this, false);
+                    parameter.GetAttribute("Hidden").ChangeFrom(this, false);
                 }
             }
 

@@ -485,8 +485,8 @@ namespace ATV32DriveV1DeviceServices.Connect
                                 UPDATE_STATUS_REQUEST_ID,
                                 new Object[]
 									{
-										(byte)UPDATE_READ_OBJECT_COUNT,
-										(byte)UPDATE_READ_PORT_ID,
+										UPDATE_READ_OBJECT_COUNT,
+										UPDATE_READ_PORT_ID,
 										STATES_SYNCHRO_ACTION_ID,
                         readSize
 									});

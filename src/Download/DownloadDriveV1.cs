@@ -277,7 +277,7 @@ namespace ATV32DriveV1DeviceServices.Download
 
                     // Values outside 0..3 fall through to the last branch and store without
                     // unlocking.
-                    int driveDLR = (int)transferRights.DLR;
+                    int driveDLR = transferRights.DLR;
 
                     if (driveDLR == (int)DLRValue.DLR3)
                     {

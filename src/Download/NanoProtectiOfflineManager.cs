@@ -85,8 +85,8 @@ namespace ATV32DriveV1DeviceServices.Download
                         try
                         {
                             retValue = deviceBrick.ProtocolsManager.ExecuteCommunicationService(_ReadObjectCommunicationServiceId,
-                                                                             new object[] { (UInt32)_CODParameterAddress, (byte)_DestinationAddress,
-                                                                             (byte)_TotalObjectsSize, (byte)_NbObject, (byte)_PortId, ACTION_ID});
+                                                                             new object[] { _CODParameterAddress, _DestinationAddress,
+                                                                             _TotalObjectsSize, _NbObject, _PortId, ACTION_ID});
 
                             byte[] twoBytePassword = retValue != null && retValue.Length > 1 && (bool)retValue[0] ? retValue[1] as byte[] : null;
 
@@ -163,8 +163,8 @@ namespace ATV32DriveV1DeviceServices.Download
                             byte MostSignificantByte = GetMostSignificantByte(CODForTheDevice);
                             byte LeastSignificantByte = GetLeastSignificantByte(CODForTheDevice);
                             object[] result = deviceBrick.ProtocolsManager.ExecuteCommunicationService(_WriteObjectCommunicationServiceId, 
-                                new object[] { (UInt32)_CODParameterAddress, (byte)_DestinationAddress, new byte[]{MostSignificantByte,
-                                                                             LeastSignificantByte}, (byte)_NbObject, (byte)_PortId, ACTION_ID });
+                                new object[] { _CODParameterAddress, _DestinationAddress, new byte[]{MostSignificantByte,
+                                                                             LeastSignificantByte}, _NbObject, _PortId, ACTION_ID });
                             if (result != null && result.Length == 2 && (bool)result[0])
                             {
                                 retValue = (bool)result[0];
@@ -260,7 +260,7 @@ namespace ATV32DriveV1DeviceServices.Download
         private static byte GetMostSignificantByte(UInt16 code)
         {
             // For example, 0x1234 gives 0x12.
-            return (byte)((byte)(code >> 8) & 0xff);
+            return (byte)((code >> 8) & 0xff);
         }
         
         /// <summary>
