@@ -251,7 +251,6 @@ namespace ATV32DriveV1DeviceServices.Common
         /// </summary>
         private bool DownloadFiles(IList<FileId> fileIds, byte deviceAddress)
         {
-            bool allSegmentsWritten = false;
             string progressMessage = Resources.DownloadParameters;
             bool fileWritten = true;
             IList<DeviceId> deviceIds = this.ComputeDeviceId();
@@ -395,9 +394,7 @@ namespace ATV32DriveV1DeviceServices.Common
             else
             {
                 this.kernel.ServicesManager.NotifyError(ErrorLevel.Warning, Resources.ErrorDownload);
-                // allSegmentsWritten is always false here, so a failed open always makes the
-                // method return false.
-                fileWritten &= allSegmentsWritten;
+                fileWritten = false;
             }
 
             this.NotifyProgress(progressMessage, 100, 100);

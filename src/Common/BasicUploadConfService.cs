@@ -764,8 +764,7 @@ namespace ATV32DriveV1DeviceServices.Common
         /// <returns>least significalt byte</returns>
         public byte GetLeastSignificantByte(ushort code)
         {
-            int result = code & 0xff;
-            return (byte)result;
+            return (byte)(code & 0xff);
         }
 
         /// <summary>

@@ -425,8 +425,6 @@ namespace ATV32DriveV1DeviceServices.Common
         /// </summary>
         private bool DownloadFiles(IList<FileId> fileIds, byte deviceAddress)
         {
-            bool ret = false;
-
             // Notifying progress tag is defined in the ATV32 GUI xml resources "GuiResources.xml"
             string descTag = resources.GetString("DownloadParameters");
             bool returnValue = true;
@@ -510,9 +508,7 @@ namespace ATV32DriveV1DeviceServices.Common
             else
             {
                 kernel.ServicesManager.NotifyError(ErrorLevel.Medium, resources.GetString("ErrorDownload"));
-
-                // ret is always false here, so a failed open always returns false.
-                returnValue &= ret;
+                returnValue = false;
             }
             return returnValue;
         }

@@ -708,7 +708,6 @@ namespace ATV32DriveV1DeviceServices.Common
         /// <returns>True if the transfer has been successfully executed, false otherwise</returns>
         private bool UploadFiles(IList<FileId> fileIds, byte deviceAddress)
         {
-            bool returnResult = false;
             String strProgress = resources.GetString("UploadingParameters");
 
             bool uploadSucceeded = true;
@@ -843,9 +842,9 @@ namespace ATV32DriveV1DeviceServices.Common
                         }
                         else
                         {
-                            // returnResult is still false here, so one failed file marks the whole
-                            // upload failed. The remaining files are not read.
-                            uploadSucceeded &= returnResult;
+                            // One failed file marks the whole upload failed. The remaining files are
+                            // not read.
+                            uploadSucceeded = false;
                             break;
                         }
                     }
@@ -856,7 +855,7 @@ namespace ATV32DriveV1DeviceServices.Common
             }
                 else
             {
-                    uploadSucceeded &= returnResult;
+                    uploadSucceeded = false;
             }
 
             // Configuration updates and consistency stay disabled from PreUpload until after

@@ -1516,8 +1516,7 @@ namespace ATV32DriveV1DeviceServices.Connect
 
         private bool GetBoolean(uint mask, uint value)
         {
-            bool boolVal = (((value & mask) != 0) ? true : false);
-            return boolVal;
+            return (value & mask) != 0;
         }
         IDictionary<string, Object> attributeValuesToChange = null;
 

@@ -41,11 +41,9 @@ namespace ATV32DriveV1DeviceServices.Download
         /// <param name="kernel">The kernel.</param>
         public static void DownloadFiles(byte[] arguments, IKernel kernel)
         {
-            IDeviceBrick driveBrick = null;
             // A missing brick, an unregistered service or a failed init makes this call do
             // nothing. The service result is discarded.
-            DeviceBrick brick = kernel.ElementsProvider.GetElement<DeviceBrick>("ATV32#DEV#Drive#DeviceModule.DD.Device");
-            driveBrick = brick;
+            IDeviceBrick driveBrick = kernel.ElementsProvider.GetElement<DeviceBrick>("ATV32#DEV#Drive#DeviceModule.DD.Device");
 
             if (driveBrick != null)
             {

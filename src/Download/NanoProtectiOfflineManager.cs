@@ -271,8 +271,7 @@ namespace ATV32DriveV1DeviceServices.Download
         {
             byte mostSignificantByte = inTwoBytePassword[0];
             int leastSignificantByte = inTwoBytePassword[1];
-            int value = (mostSignificantByte << 8) + leastSignificantByte;
-            return value;
+            return (mostSignificantByte << 8) + leastSignificantByte;
         }
     }
 }
