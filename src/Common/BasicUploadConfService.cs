@@ -1022,7 +1022,7 @@ namespace ATV32DriveV1DeviceServices.Common
 
                 foreach (FileId id in fldFilesList)
                 {
-                    byte[] cfData = UploadFile(1, id,actId);
+                    byte[] cfData = UploadFile(SYSTEM_DEVICE_ADD, id,actId);
                     if (cfData != null)
                     {
                         NotifyProgress(notifyMessage,(totalfilecounts * 10), filecounter * 5);
@@ -1050,7 +1050,7 @@ namespace ATV32DriveV1DeviceServices.Common
                 // uploaded.
                 if (supportedFWList.Contains(drvFirmwareVersion))
                 {
-                    byte[] file3Data = UploadFile(1, file3,actId);
+                    byte[] file3Data = UploadFile(SYSTEM_DEVICE_ADD, file3,actId);
                     if (file3Data != null)
                     {
                         string strFileID = file3.ToString();

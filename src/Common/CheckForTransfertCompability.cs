@@ -210,13 +210,13 @@ namespace ATV32DriveV1DeviceServices.Common
                 {
                     object[] result = protocolsManager.ExecuteCommunicationService("GetDeviceCompatibility", new object[] { this.deviceAddress, (byte)0x00, CHECK_ACTION });
                     // Only a reply whose first element is true is decoded. ok means the drive's
-                    // status byte was 0x00. The settings may be decoded even when ok is false.
+                    // status byte was CONF_OK. The settings may be decoded even when ok is false.
                     if (result != null && result.Length > 0 && result[0] is bool && (bool)result[0] == true)
                     {
                         object[] values = (object[])result[1];
                         if (values != null && values.Length > 1)
                         {
-                            if ((byte)values[0] == 0x00)
+                            if ((byte)values[0] == (byte)AnswerCodeEnum.CONF_OK)
                             {
                                 ok = true;
                             }

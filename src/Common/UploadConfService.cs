@@ -589,7 +589,7 @@ namespace ATV32DriveV1DeviceServices.Common
             //parameters required to make a secondary upload in modbus to update ip parameters from RAM settings to running parameters.
             object[] eventConnectConnection = null;
 
-            IList<FileId> fileIds = GetListOfFiles(1, actId);
+            IList<FileId> fileIds = GetListOfFiles(SYSTEM_DEVICE_ADD, actId);
             if (fileIds != null)
             {
 
@@ -1058,30 +1058,24 @@ namespace ATV32DriveV1DeviceServices.Common
                 // 5 also need the Expert display. An unknown code keeps GrowingEdge and Standard.
                 switch (foptValue)
                 {
-                    //PSL
-                    case 0:
+                    case (short)EnumFOPT.PSL:
                         triggerConditions = TriggerConditionsTypes.GrowingEdge;
                         break;
-                    //NSL
-                    case 1:
+                    case (short)EnumFOPT.NSL:
                         triggerConditions = TriggerConditionsTypes.FallingEdge;
                         break;
-                    //PNSL
-                    case 2:
+                    case (short)EnumFOPT.PNSL:
                         triggerConditions = TriggerConditionsTypes.FallingGrowingEdge;
                         break;
-                    //INW
-                    case 3:
+                    case (short)EnumFOPT.INW:
                         triggerConditions = TriggerConditionsTypes.WindowsIn;
                         selectedDisplay = SelectedDisplayType.Expert;
                         break;
-                    //OUTW
-                    case 4:
+                    case (short)EnumFOPT.OUTW:
                         triggerConditions = TriggerConditionsTypes.WindowsOut;
                         selectedDisplay = SelectedDisplayType.Expert;
                         break;
-                    //BIT
-                    case 5:
+                    case (short)EnumFOPT.BIT:
                         triggerConditions = TriggerConditionsTypes.BinaryAnd;
                         selectedDisplay = SelectedDisplayType.Expert;
                         break;
@@ -1139,20 +1133,17 @@ namespace ATV32DriveV1DeviceServices.Common
                 // FCMD 0, 1 and any unknown value all give Single, and only 2 gives Auto.
                 // StartStop is never produced from the drive.
                 Int16 fmcdValue = Int16.Parse(fcmdParameter.GetAttribute(VALUE_ATTRIBUTE).AsObject().ToString());
-                //STOP
-                if (fmcdValue == 0)
+                if (fmcdValue == (short)DeviceTriggerMode.STOP)
                 {
                     triggerMode = TriggerMode.Single;
 
                 }
-                //SINGLE
-                else if (fmcdValue == 1)
+                else if (fmcdValue == (short)DeviceTriggerMode.SGL)
                 {
                     triggerMode = TriggerMode.Single;
 
                 }
-                //AUTO
-                else if (fmcdValue == 2)
+                else if (fmcdValue == (short)DeviceTriggerMode.AUTO)
                 {
                     triggerMode = TriggerMode.Auto;
 

@@ -277,7 +277,7 @@ namespace ATV32DriveV1DeviceServices.Download
                     }
                     else if (dlr == (int)DLRValue.DLR1 || dlr == (int)DLRValue.DLR0)
                     {
-                        object[] isCorrect = this.ProtectionUnlock(this.systemDeviceBrick, 2);
+                        object[] isCorrect = this.ProtectionUnlock(this.systemDeviceBrick, (int)DownloadDriveV1.CurrentAction.Download);
                         if (isCorrect != null && isCorrect.Length > 2)
                         {
                             // A failed unlock leaves { false } as the result, so the caller sees a
