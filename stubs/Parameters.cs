@@ -93,9 +93,7 @@ namespace ParametersManager.Architecture
 
 namespace ParametersManager.Valorizations.Attributes
 {
-    public interface IExtendedAttribute { }
-
-    public interface IAttribute : IExtendedAttribute
+    public interface IAttribute
     {
         Type DataType { get; }
         void ChangeFrom(object sender, object value);
