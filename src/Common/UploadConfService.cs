@@ -1132,18 +1132,18 @@ namespace ATV32DriveV1DeviceServices.Common
             {
                 // FCMD 0, 1 and any unknown value all give Single, and only 2 gives Auto.
                 // StartStop is never produced from the drive.
-                Int16 fmcdValue = Int16.Parse(fcmdParameter.GetAttribute(VALUE_ATTRIBUTE).AsObject().ToString());
-                if (fmcdValue == (short)DeviceTriggerMode.STOP)
+                Int16 fcmdValue = Int16.Parse(fcmdParameter.GetAttribute(VALUE_ATTRIBUTE).AsObject().ToString());
+                if (fcmdValue == (short)DeviceTriggerMode.STOP)
                 {
                     triggerMode = TriggerMode.Single;
 
                 }
-                else if (fmcdValue == (short)DeviceTriggerMode.SGL)
+                else if (fcmdValue == (short)DeviceTriggerMode.SGL)
                 {
                     triggerMode = TriggerMode.Single;
 
                 }
-                else if (fmcdValue == (short)DeviceTriggerMode.AUTO)
+                else if (fcmdValue == (short)DeviceTriggerMode.AUTO)
                 {
                     triggerMode = TriggerMode.Auto;
 
